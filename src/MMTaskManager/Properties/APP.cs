@@ -1,0 +1,412 @@
+using System;
+using System.Collections.Generic;
+using System.Text;
+using System.ComponentModel;
+using System.Diagnostics;
+using System.Globalization;
+using System.IO;
+using System.Reflection;
+using System.Resources;
+using System.Runtime.InteropServices;
+using System.Threading;
+using System.Drawing;
+using System.Windows.Forms;
+using Microsoft.Win32;
+
+public class App
+{
+	public IntPtr Handle { get; set; }
+
+	public string Title { get; set; }
+
+	public string FilePath { get; set; }
+
+	public int ProcessId;
+
+	public App()
+	{
+		this.Title = string.Empty;
+		this.FilePath = string.Empty;
+		this.Handle = IntPtr.Zero;
+		this.ProcessId = 0;
+	}
+
+	public static List<App> GetRunningApps(IntPtr ownerHandle)
+	{
+		List<App> list = new List<App>();
+		IntPtr hwnd = IntPtr.Zero;
+		App app = null;
+		// GetWindow with 0 (GW_HWNDFIRST) starts the walk, and 2 (GW_HWNDNEXT) steps to the next
+		// sibling until none remain.
+		hwnd = NativeMethods_Win32.GetWindow(ownerHandle, 0U);
+		for (; hwnd != IntPtr.Zero; hwnd = NativeMethods_Win32.GetWindow(hwnd, 2U))
+		{
+			// Only visible top-level windows count as applications. Child windows and hidden
+			// windows are skipped.
+			if (NativeMethods_Win32.IsWindow(hwnd) && NativeMethods_Win32.IsWindowVisible(hwnd) && NativeMethods_Win32.GetParent(hwnd) == IntPtr.Zero)
+			{
+				IntPtr length = IntPtr.Zero;
+				// WM_GETTEXTLENGTH with a 5-second timeout, so a hung window cannot block the
+				// listing for longer than that.
+				NativeMethods_Win32.SendMessageTimeout(hwnd, 14U, 0U, null, 0U, 5000U, out length);
+				if (length.ToInt32() > 0)
+				{
+					// One extra character makes room for the terminating null that WM_GETTEXT
+					// writes.
+					StringBuilder text = new StringBuilder(length.ToInt32() + 1);
+					NativeMethods_Win32.SendMessageTimeout(hwnd, 13U, (uint)(length.ToInt32() + 1), text, 0U, 5000U, out length);
+					// Windows whose titles are blank or only whitespace are left out of the list.
+					if (!string.IsNullOrEmpty(text.ToString().Trim()))
+					{
+						app = new App();
+						app.Handle = hwnd;
+						app.Title = text.ToString();
+						NativeMethods_Win32.GetWindowThreadProcessId(hwnd, out app.ProcessId);
+						list.Add(app);
+					}
+				}
+			}
+			NativeMethods_Win32.CloseHandle(hwnd);
+		}
+		NativeMethods_Win32.CloseHandle(hwnd);
+		return list;
+	}
+
+	public static IntPtr GetAppIcon(string path, bool largeIcon)
+	{
+		NativeMethods_Win32.SHFILEINFO shfileinfo = default(NativeMethods_Win32.SHFILEINFO);
+		if (largeIcon)
+		{
+			// 256 is SHGFI_ICON and 257 adds SHGFI_SMALLICON. If the lookup fails, hIcon stays
+			// IntPtr.Zero.
+			NativeMethods_Win32.SHGetFileInfo(path, 0U, ref shfileinfo, (uint)Marshal.SizeOf(shfileinfo), 256U);
+		}
+		else
+		{
+			NativeMethods_Win32.SHGetFileInfo(path, 0U, ref shfileinfo, (uint)Marshal.SizeOf(shfileinfo), 257U);
+		}
+		return shfileinfo.hIcon;
+	}
+}
+
+internal class Language
+{
+	private const string LanguageFile = "language.ini";
+
+	public static List<string> Strings;
+
+	public static void Load()
+	{
+		string str = Assembly.GetExecutingAssembly().ManifestModule.FullyQualifiedName;
+		// Swaps the module file name for the language file, so it is looked up next to the
+		// executable. A missing file keeps the built-in English texts.
+		str = str.Substring(0, str.LastIndexOf('\\') + 1) + "language.ini";
+		if (!File.Exists(str))
+		{
+			return;
+		}
+		using (StreamReader streamReader = new StreamReader(str))
+		{
+			// The first two lines are a header and are skipped. After that, each line maps by
+			// position to the matching index in Strings.
+			streamReader.ReadLine();
+			streamReader.ReadLine();
+			int num = 0;
+			// Lines beyond the built-in list are ignored. A short file leaves the rest of the
+			// defaults in place.
+			while (!streamReader.EndOfStream && Language.Strings.Count > num)
+			{
+				try
+				{
+					string line = streamReader.ReadLine();
+					// Each line is read as "key;value" and only the text after the first semicolon
+					// is kept. A line with no semicolon throws and is swallowed. The index has
+					// already advanced by then, so that slot keeps its default and the lines after
+					// it stay aligned.
+					Language.Strings[num++] = line.Split(new char[]
+					{
+						';'
+					})[1].Trim();
+				}
+				catch (Exception)
+				{
+				}
+			}
+		}
+	}
+
+	static Language()
+	{
+		// The order of this list is the contract for language.ini and for every Strings[n] lookup.
+		// Only append new entries; reordering shifts every translation.
+		List<string> list = new List<string>();
+		list.Add("Avail");
+		list.Add("Total");
+		list.Add("Close All");
+		list.Add("Memory");
+		list.Add("Confirmation");
+		list.Add("Close all processes");
+		list.Add("Menu");
+		list.Add("Exit");
+		list.Add("Show all processes");
+		list.Add("Refresh");
+		list.Add("Settings");
+		list.Add("Exclude processes");
+		list.Add("Position fix processes");
+		list.Add("Confirm on Close All");
+		list.Add("Confirm before closing all processes");
+		list.Add("Close on X Button");
+		list.Add("This will enable you to close inside an app by tapping on the X button.");
+		list.Add("Long Press Send Key");
+		list.Add("Activate MMTaskManager by pressing and hold on the Send Key.");
+		list.Add("Enable Taskbar Launch");
+		list.Add("Activate MMTaskManager by pressing on the open spaces of the top taskbar.");
+		list.Add("Reset Exclude List");
+		list.Add("Done");
+		list.Add("Cancel");
+		list.Add("Error");
+		list.Add("Exclude");
+		list.Add("Please try to re-install the app.");
+		list.Add("Position Fix");
+		list.Add("You need to soft reset your device for some changes to take effect.");
+		list.Add("Changes Saved");
+		list.Add("Soft Reset");
+		list.Add("All unsaved data will be lost. Are you sure you want to Soft Reset your device?");
+		list.Add("Load On Boot");
+		list.Add("Load MMTaskManager when device starts up.");
+		list.Add("Load On Boot Delay (seconds)");
+		list.Add("Delay x seconds before loading MMTaskManager. This option is only effected Load On Boot option.");
+		list.Add("Show Process Memory");
+		list.Add("Show/Hide process memory usage for each process.");
+		Language.Strings = list;
+	}
+}
+
+internal static class Program
+{
+	[MTAThread]
+	private static void Main(string[] args)
+	{
+		// Any command-line argument marks a launch at boot. Start-up is then delayed by
+		// LoadOnBootDelay seconds from the registry, 15 by default or when the read fails.
+		if (args.Length >= 1)
+		{
+			int delay2 = 15;
+			try
+			{
+				delay2 = (int)Registry.GetValue("HKEY_CURRENT_USER\\Software\\MMTaskManager", "LoadOnBootDelay", 15);
+			}
+			catch
+			{
+			}
+			Thread.Sleep(delay2 * 1000);
+		}
+		Application.Run(new MainForm(args.Length >= 1));
+	}
+}
+
+internal class TaskItem
+{
+	public App App { get; set; }
+
+	public ProcessEntry Process { get; set; }
+
+	public bool Checked { get; set; }
+
+	public void Close()
+	{
+		if (this.App.Handle != IntPtr.Zero || this.Process.ProcessId != IntPtr.Zero)
+		{
+			NativeMethods_Win32.DestroyWindow(this.App.Handle);
+			// Access right 1 is PROCESS_TERMINATE, which is all that TerminateProcess needs.
+			IntPtr intPtr = NativeMethods_Win32.OpenProcess(1, false, this.Process.ProcessId.ToInt32());
+			NativeMethods_Win32.TerminateProcess(intPtr, 0);
+			NativeMethods_Win32.CloseHandle(this.App.Handle);
+			NativeMethods_Win32.CloseHandle(intPtr);
+		}
+	}
+}
+
+internal class MemoryInfo
+{
+	public string Title { get; set; }
+
+	public StringBuilder MemoryText { get; set; }
+
+	public MemoryInfo()
+	{
+		this.Title = string.Format("{0} {1}", "MMTaskManager", "2.3.101010");
+		this.MemoryText = new StringBuilder();
+		Globals.TotalMemory = this.BuildMemoryText(this.MemoryText);
+	}
+
+	public void Refresh()
+	{
+		this.MemoryText.Remove(0, this.MemoryText.Length);
+		Globals.TotalMemory = this.BuildMemoryText(this.MemoryText);
+	}
+
+	/// <summary>
+	/// Returns the total physical memory in bytes, also when the text could not be built.
+	/// </summary>
+	private uint BuildMemoryText(StringBuilder text)
+	{
+		NativeMethods_Win32.SMEMORYSTATUS smemorystatus = default(NativeMethods_Win32.SMEMORYSTATUS);
+		if (this.GetMemoryStatus(ref smemorystatus))
+		{
+			int num = 0;
+			uint num2 = smemorystatus.dwAvailPhys;
+			// Divides by 1024 until the value fits, counting the steps to choose a unit. For
+			// example, 134217728 bytes becomes 131072 after one step and 128 after two, so it
+			// shows as "128M". Integer division drops any fraction.
+			while (num2 > 1024U)
+			{
+				num2 /= 1024U;
+				num++;
+			}
+			text.Append(string.Concat(new string[]
+			{
+				Language.Strings[0],
+				":",
+				num2.ToString(),
+				(num == 2) ? "M" : ((num == 1) ? "k" : "G"),
+				string.Format(" ({0:0.00%})", (double)smemorystatus.dwAvailPhys / (double)smemorystatus.dwTotalPhys)
+			}));
+			num = 0;
+			num2 = smemorystatus.dwTotalPhys;
+			while (num2 > 1024U)
+			{
+				num2 /= 1024U;
+				num++;
+			}
+			text.Append(string.Concat(new string[]
+			{
+				" ",
+				Language.Strings[1],
+				":",
+				num2.ToString(),
+				(num == 2) ? "M" : ((num == 1) ? "k" : "G"),
+				" (100%)"
+			}));
+		}
+		else
+		{
+			text.Append("");
+		}
+		return smemorystatus.dwTotalPhys;
+	}
+
+	private bool GetMemoryStatus(ref NativeMethods_Win32.SMEMORYSTATUS status)
+	{
+		bool result = true;
+		// 32 is the size of the MEMORYSTATUS structure, eight 32-bit fields, which
+		// GlobalMemoryStatus expects in dwLength.
+		status.dwLength = 32U;
+		try
+		{
+			NativeMethods_Win32.GlobalMemoryStatus(ref status);
+		}
+		catch
+		{
+			result = false;
+		}
+		return result;
+	}
+}
+
+namespace MMTaskManager.Properties
+{
+	[DebuggerNonUserCode]
+	internal class Resources
+	{
+		private static ResourceManager resourceMan;
+
+		private static CultureInfo resourceCulture;
+
+		internal static Bitmap check
+		{
+			get
+			{
+				object @object = Resources.ResourceManager.GetObject("check", Resources.resourceCulture);
+				return (Bitmap)@object;
+			}
+		}
+
+		internal static Bitmap close_bt
+		{
+			get
+			{
+				object @object = Resources.ResourceManager.GetObject("close_bt", Resources.resourceCulture);
+				return (Bitmap)@object;
+			}
+		}
+
+		internal static Bitmap process_bg
+		{
+			get
+			{
+				object @object = Resources.ResourceManager.GetObject("process_bg", Resources.resourceCulture);
+				return (Bitmap)@object;
+			}
+		}
+
+		internal static Bitmap process_pressed
+		{
+			get
+			{
+				object @object = Resources.ResourceManager.GetObject("process_pressed", Resources.resourceCulture);
+				return (Bitmap)@object;
+			}
+		}
+
+		internal static Bitmap title
+		{
+			get
+			{
+				object @object = Resources.ResourceManager.GetObject("title", Resources.resourceCulture);
+				return (Bitmap)@object;
+			}
+		}
+
+		internal static Bitmap uncheck
+		{
+			get
+			{
+				object @object = Resources.ResourceManager.GetObject("uncheck", Resources.resourceCulture);
+				return (Bitmap)@object;
+			}
+		}
+
+		internal Resources()
+		{
+		}
+
+		[EditorBrowsable(EditorBrowsableState.Advanced)]
+		internal static ResourceManager ResourceManager
+		{
+			get
+			{
+				// The manager is created on first use and then reused.
+				if (object.ReferenceEquals(Resources.resourceMan, null))
+				{
+					ResourceManager resourceMan = new ResourceManager("MMTaskManager.Properties.Resources", typeof(Resources).Assembly);
+					Resources.resourceMan = resourceMan;
+				}
+				return Resources.resourceMan;
+			}
+		}
+
+		[EditorBrowsable(EditorBrowsableState.Advanced)]
+		internal static CultureInfo Culture
+		{
+			get
+			{
+				return Resources.resourceCulture;
+			}
+			set
+			{
+				Resources.resourceCulture = value;
+			}
+		}
+	}
+}
