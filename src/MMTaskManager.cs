@@ -9,6 +9,7 @@ using System.Threading;
 using System.Collections.Generic;
 using System.Linq;
 using Microsoft.Win32;
+using MMTaskManager.Properties;
 
 using Microsoft.WindowsCE.Forms;
 
@@ -187,9 +188,9 @@ public class MainForm : Form
     private const uint EWX_REBOOT = 2;
 
     private SquareGrid gridObj;
-    private List<Client> processes;
+    private List<TaskItem> processes;
     private ClientDisplay clientDisplay;
-    private SimpleGridCalculator gridCalc;
+    private MemoryInfo gridCalc;
     private Size size;
     private InputPanel inputPanel1;
     private bool showAllProcesses;
@@ -224,12 +225,13 @@ public class MainForm : Form
         this.showAllProcesses = false;
         this.alwaysstart = _alwaysstart;
 
-        LangProcess.Init();
+        Language.Load();
         InitializeComponent();
 
-        processes = new List<Client>();
+        processes = new List<TaskItem>();
 
         gridObj = new SquareGrid(Color.White);
+        gridObj.Size = this.Size;
         gridObj.SelectedItemChange(new Action<ClientDisplay, ItemButton>(gridObj_SelectedItemChange));
         gridObj.ItemDoubleClicked(new Action<ClientDisplay>(gridObj_DoubleClick));
         gridObj.ItemClicked(new Action<ClientDisplay>(gridObj_ItemClicked));
@@ -270,13 +272,13 @@ public class MainForm : Form
         // items.
         if (gridCalc == null)
         {
-            gridCalc = new SimpleGridCalculator();
+            gridCalc = new MemoryInfo();
             clientDisplay = new ClientDisplay(gridCalc, gridCalc);
             clientDisplay.SetDrawFunction(new ClientDisplay.RenderDisplay(OnHeaderDisplayTextChange));
         }
         else
         {
-            gridCalc.ShowAllItems();
+            gridCalc.Refresh();
         }
 
         // The header is added first, so it always sits at index 0 of the grid items.
@@ -289,28 +291,28 @@ public class MainForm : Form
         MM.MMSetExcludeList(listExclude);
         MM.MMSetPositionFixList(listFixPosition);
 
-        List<MMWindow> windows = MMWindow.GetWindows(Handle);
+        List<App> windows = App.GetRunningApps(Handle);
         var detectedProcesses = MyProcess.GetRunningProcesses();
 
         foreach (var dp in detectedProcesses)
         {
-            Client client = new Client();
-            client.SetProcess(dp);
+            TaskItem client = new TaskItem();
+            client.Process = dp;
 
             // A process is matched to its window by process id. Windows whose title contains
             // "popup", in any case, are skipped so the main window is picked.
-            client.SetWindow(windows.Find(w => ((IntPtr)dp.GetpID()).ToInt32() == w.ProcessID && !w.GetTitle().ToLower().Contains("popup")));
+            client.App = windows.Find(w => ((IntPtr)dp.GetpID()).ToInt32() == w.ProcessId && !w.Title.ToLower().Contains("popup"));
 
             // By default, processes without a titled window are hidden.
-            if (showAllProcesses == false && (client.GetWindow() == null || string.IsNullOrEmpty(client.GetWindow().GetTitle())))
+            if (showAllProcesses == false && (client.App == null || string.IsNullOrEmpty(client.App.Title)))
             {
                 continue;
             }
-            // In show-all mode, a window-less process gets an empty MMWindow, so later GetWindow()
-            // calls never return null for listed clients.
-            if (showAllProcesses == true && client.GetWindow() == null)
+            // In show-all mode, a window-less process gets an empty App, so later App reads never
+            // give null for listed clients.
+            if (showAllProcesses == true && client.App == null)
             {
-                client.SetWindow(new MMWindow());
+                client.App = new App();
             }
 
             // Processes with no resolved path are dropped even in show-all mode.
@@ -319,11 +321,11 @@ public class MainForm : Form
                 FileInfo fileInfo = new FileInfo(dp.GetminPath());
                 // The exclude list is a semicolon-separated string of lowercase file names, and
                 // matching is by substring.
-                client.SetExcluded(listExclude.Contains(fileInfo.Name.ToLower()));
+                client.Excluded = listExclude.Contains(fileInfo.Name.ToLower());
 
-                if (!client.IsExcluded())
+                if (!client.Excluded)
                 {
-                    if (isShowDetail) client.GetWindow().SetMemUsage(MyProcess.GetProcessMemoryUsage((uint)((IntPtr)dp.GetpID()).ToInt32(), AppInfo.TotalSystemMemory));
+                    if (isShowDetail) client.App.MemoryUsage = MyProcess.GetProcessMemoryUsage((uint)((IntPtr)dp.GetpID()).ToInt32(), Utilities.TotalMemory);
 
                     processes.Add(client);
                 }
@@ -345,7 +347,7 @@ public class MainForm : Form
     /// </summary>
     private void LoadPanelBitmap(string _fileName, ref Bitmap _outImage)
     {
-        FileInfo fileInfo = new FileInfo(Path.Combine(AppInfo.GetPathApp(), _fileName));
+        FileInfo fileInfo = new FileInfo(Path.Combine(Utilities.GetAppDirectory(), _fileName));
         if (fileInfo.Exists)
         {
             if (_outImage != null)
@@ -395,21 +397,21 @@ public class MainForm : Form
         // Index 0 is the header, so a count of 1 means there are no program rows to close.
         if (allChildWindows.Count <= 1) return;
         forcerefresh = userActive = true;
-        DialogResult dlr = MessageBox.Show(LangProcess.Langs[5] + "?", LangProcess.Langs[4], MessageBoxButtons.YesNo, MessageBoxIcon.Information, MessageBoxDefaultButton.Button2);
+        DialogResult dlr = !InfoDialog.ConfirmCloseAll() ? DialogResult.Yes : MessageBox.Show(Language.Strings[5] + "?", Language.Strings[4], MessageBoxButtons.YesNo, MessageBoxIcon.Information, MessageBoxDefaultButton.Button2);
         if (DialogResult.No == dlr) return;
         // Starts at 1 to skip the header. Rows are removed as they are killed, so the index only
-        // advances past this program's own row.
+        // advances past this program's own row, and the loop ends when only rows before i remain.
         int i = 1;
-        while (allChildWindows.Count > 1)
+        while (allChildWindows.Count > i)
         {
-            var client = (allChildWindows[i].GetTag() as Client);
-            if (client.GetWindow().GetTitle() == "MMTaskManager")
+            var client = (allChildWindows[i].GetTag() as TaskItem);
+            if (client.App.Title == "MMTaskManager")
             {
                 i++;
                 continue;
             }
 
-            client.KillProcess();
+            client.Close();
             gridObj.RemoveItem(allChildWindows[i]);
         }
 
@@ -424,7 +426,7 @@ public class MainForm : Form
     private void restartsDeviceMnu_Click(object sender, EventArgs e)
     {
         forcerefresh = userActive = true;
-        DialogResult result = MessageBox.Show(LangProcess.Langs[31], LangProcess.Langs[30], MessageBoxButtons.YesNo, MessageBoxIcon.Information, MessageBoxDefaultButton.Button2);
+        DialogResult result = MessageBox.Show(Language.Strings[31], Language.Strings[30], MessageBoxButtons.YesNo, MessageBoxIcon.Information, MessageBoxDefaultButton.Button2);
         if (result == DialogResult.Yes)
         {
             MM.ExitWindowsEx(EWX_REBOOT, 0);
@@ -442,16 +444,16 @@ public class MainForm : Form
     private void gridObj_ItemClicked(ClientDisplay item)
     {
         // Without a process path, there is no file name to exclude or pin, so no menu is shown.
-        if (item.GetTag() == null || !(item.GetTag() is Client) || ((Client)item.GetTag()).GetProcess() == null || ((Client)item.GetTag()).GetProcess().GetminPath().Trim().Length == 0)
+        if (item.GetTag() == null || !(item.GetTag() is TaskItem) || ((TaskItem)item.GetTag()).Process == null || ((TaskItem)item.GetTag()).Process.GetminPath().Trim().Length == 0)
             return;
 
         ContextMenu contextMenu = new ContextMenu();
-        Client myProcess = (Client)item.GetTag();
-        FileInfo fileInfoProcess = new FileInfo(myProcess.GetProcess().GetminPath());
+        TaskItem myProcess = (TaskItem)item.GetTag();
+        FileInfo fileInfoProcess = new FileInfo(myProcess.Process.GetminPath());
 
         // hide this program from the list
         MenuItem excludeItem = new MenuItem();
-        excludeItem.Text = string.Format("{0} {1}", LangProcess.Langs[25], myProcess.GetWindow().GetTitle() != string.Empty ? myProcess.GetWindow().GetTitle() : fileInfoProcess.Name);
+        excludeItem.Text = string.Format("{0} {1}", Language.Strings[25], myProcess.App.Title != string.Empty ? myProcess.App.Title : fileInfoProcess.Name);
         excludeItem.Click += delegate(object sender, EventArgs e)
         {
             try
@@ -467,7 +469,7 @@ public class MainForm : Form
             catch (Exception excludeError)
             {
                 forcerefresh = userActive = true;
-                MessageBox.Show(excludeError.Message + ". " + LangProcess.Langs[26], LangProcess.Langs[24], MessageBoxButtons.OK, MessageBoxIcon.Information, MessageBoxDefaultButton.Button1);
+                MessageBox.Show(excludeError.Message + ". " + Language.Strings[26], Language.Strings[24], MessageBoxButtons.OK, MessageBoxIcon.Information, MessageBoxDefaultButton.Button1);
             }
         };
         contextMenu.MenuItems.Add(excludeItem);
@@ -475,7 +477,7 @@ public class MainForm : Form
         try
         {
             // Only windows with a title offer pinning.
-            if (myProcess.GetWindow().GetTitle() != string.Empty)
+            if (myProcess.App.Title != string.Empty)
             {
                 // pin the window position of this program
                 string positionFixProcesses = InfoDialog.getListFixPosition();
@@ -483,7 +485,7 @@ public class MainForm : Form
                 // handler toggles based on that captured value.
                 bool hasPositionFix = positionFixProcesses.Contains(fileInfoProcess.Name.ToLower());
                 MenuItem positionFix = new MenuItem();
-                positionFix.Text = string.Format("{0} {1}", LangProcess.Langs[27], myProcess.GetWindow().GetTitle());
+                positionFix.Text = string.Format("{0} {1}", Language.Strings[27], myProcess.App.Title);
                 positionFix.Checked = hasPositionFix;
                 positionFix.Click += delegate(object sender, EventArgs e)
                 {
@@ -507,7 +509,7 @@ public class MainForm : Form
         catch (Exception ex)
         {
             forcerefresh = userActive = true;
-            MessageBox.Show(ex.Message + ". " + LangProcess.Langs[26], LangProcess.Langs[24], MessageBoxButtons.OK, MessageBoxIcon.Information, MessageBoxDefaultButton.Button1);
+            MessageBox.Show(ex.Message + ". " + Language.Strings[26], Language.Strings[24], MessageBoxButtons.OK, MessageBoxIcon.Information, MessageBoxDefaultButton.Button1);
         }
 
         contextMenu.Show(gridObj, new Point(0, item.GetBounds().Y));
@@ -517,18 +519,18 @@ public class MainForm : Form
 
     private void gridObj_DoubleClick(ClientDisplay item)
     {
-        if (item.GetTag() == null || !(item.GetTag() is Client)) return;
+        if (item.GetTag() == null || !(item.GetTag() is TaskItem)) return;
 
         try
         {
-            var client = item.GetTag() as Client;
+            var client = item.GetTag() as TaskItem;
 
             // Nếu window không có tiêu đề hoặc là window của ta -> không làm gì cả
-            if (string.IsNullOrEmpty(client.GetWindow().GetTitle()) || client.GetWindow().GetTitle() == "MMTaskManager")
+            if (string.IsNullOrEmpty(client.App.Title) || client.App.Title == "MMTaskManager")
                 return;
 
             // hiện thị app lên trước nếu có bị ẩn trước đó
-            MM.ShowWindow(client.GetWindow().GetWindowId(), SW_SHOWNORMAL);
+            MM.ShowWindow(client.App.Handle, SW_SHOWNORMAL);
 
             // ẩn mát ộc ta
             MM.ShowWindow(this.Handle, SW_MINIMIZE);
@@ -536,7 +538,7 @@ public class MainForm : Form
         catch (Exception e)
         {
             forcerefresh = userActive = true;
-            MessageBox.Show(e.Message, LangProcess.Langs[24], MessageBoxButtons.OK, MessageBoxIcon.Information, MessageBoxDefaultButton.Button1);
+            MessageBox.Show(e.Message, Language.Strings[24], MessageBoxButtons.OK, MessageBoxIcon.Information, MessageBoxDefaultButton.Button1);
         }
         finally
         {
@@ -547,29 +549,29 @@ public class MainForm : Form
 
     private void gridObj_SelectedItemChange(ClientDisplay item, ItemButton button)
     {
-        if (item.GetTag() == null || !(item.GetTag() is Client)) return;
+        if (item.GetTag() == null || !(item.GetTag() is TaskItem)) return;
 
         try
         {
             // Wait cursor
             Cursor.Current = Cursors.WaitCursor;
-            var client = item.GetTag() as Client;
+            var client = item.GetTag() as TaskItem;
             // The close button on this program's own row exits the task manager instead of killing
             // its process.
-            if (client.GetWindow().GetTitle() == "MMTaskManager")
+            if (client.App.Title == "MMTaskManager")
                 mApp_Close(null, null);
             else
             {
-                client.KillProcess();
+                client.Close();
                 gridObj.RemoveItem(item);
-                gridCalc.ShowAllItems();
+                gridCalc.Refresh();
                 clientDisplay.UpdateDisplayGrid(clientDisplay.GetBounds().Width, clientDisplay.GetTop(), true, true);
             }
         }
         catch (Exception e)
         {
             forcerefresh = userActive = true;
-            MessageBox.Show(e.Message, LangProcess.Langs[24], MessageBoxButtons.OK, MessageBoxIcon.Information, MessageBoxDefaultButton.Button1);
+            MessageBox.Show(e.Message, Language.Strings[24], MessageBoxButtons.OK, MessageBoxIcon.Information, MessageBoxDefaultButton.Button1);
         }
         finally
         {
@@ -649,7 +651,7 @@ public class MainForm : Form
         Graphics gfx = null;
         Font font = null, font2 = null;
         int pad = SquareGrid.DISPLAY_PADDING;
-        Client client = null;
+        TaskItem client = null;
         SolidBrush brash = null, brash2 = null;
         try
         {
@@ -663,7 +665,7 @@ public class MainForm : Form
                 font = new Font("Tahoma", 10, FontStyle.Bold);
                 font2 = new Font("Tahoma", 8, FontStyle.Regular);
 
-                client = (Client)data;
+                client = (TaskItem)data;
                 bool isDetail = InfoDialog.ShowDetails();
 
                 // Worked example: a high-quality 64-pixel icon in detail mode gives a row 64 +
@@ -676,12 +678,12 @@ public class MainForm : Form
 
                 int itemHeight = heightIcon + (isDetail ? pad * 4 : pad * 6);
 
-                FileInfo fileInfo = new FileInfo(client.GetProcess().GetminPath());
-                string title = string.IsNullOrEmpty(client.GetWindow().GetTitle()) ? fileInfo.Name : client.GetWindow().GetTitle();
+                FileInfo fileInfo = new FileInfo(client.Process.GetminPath());
+                string title = string.IsNullOrEmpty(client.App.Title) ? fileInfo.Name : client.App.Title;
                 string textTitle = string.Empty;
                 if (isDetail)
                 {
-                    textTitle = string.Format("{0}: {1}", LangProcess.Langs[3], client.GetWindow().GetMemUsage());
+                    textTitle = string.Format("{0}: {1}", Language.Strings[3], client.App.MemoryUsage);
                 }
 
                 if (layoutChanged)
@@ -694,7 +696,7 @@ public class MainForm : Form
                     ItemButton closeButton = null;
                     // Excluded clients get no close button, which also means their icon is never
                     // drawn below.
-                    if (!client.IsExcluded())
+                    if (!client.Excluded)
                     {
                         closeButton = new ItemButton();
                         // In detail mode, the close button is 70% of the icon, so 64 becomes 44.
@@ -770,7 +772,7 @@ public class MainForm : Form
                         {
                             // The icon handle is destroyed after drawing, because a new one is
                             // loaded on every redraw.
-                            System.IntPtr _hIcon = MMWindow.LoadIconFromPath(client.GetProcess().GetminPath(), isDetail);
+                            System.IntPtr _hIcon = App.GetAppIcon(client.Process.GetminPath(), isDetail);
                             Icon iconApp = Icon.FromHandle(_hIcon);
                             gfx.DrawIcon(iconApp, itemPositions[0].X, itemPositions[0].Y);
                             iconApp.Dispose();
@@ -846,7 +848,7 @@ public class MainForm : Form
         Font font = null;
         Font font2 = null;
         int pad = SquareGrid.DISPLAY_PADDING;
-        SimpleGridCalculator summary = null;
+        MemoryInfo summary = null;
         SolidBrush brash = null;
         try
         {
@@ -860,7 +862,7 @@ public class MainForm : Form
                 font = new Font("Tahoma", 10, FontStyle.Bold);
                 font2 = new Font("Tahoma", 8, FontStyle.Regular);
 
-                summary = (SimpleGridCalculator)data;
+                summary = (MemoryInfo)data;
 
                 if (layoutChanged)
                 {
@@ -868,7 +870,7 @@ public class MainForm : Form
                     itemPositions.Clear();
 
                     //define the size of the title text box
-                    Size titleSize = gfx.MeasureString(summary.GetTitle(), font).ToSize();
+                    Size titleSize = gfx.MeasureString(summary.Title, font).ToSize();
 
                     //define the rectangle location of the title text
                     Rectangle titleRect = new Rectangle((width - titleSize.Width) / 2, pad, titleSize.Width, titleSize.Height);
@@ -876,7 +878,7 @@ public class MainForm : Form
                     itemPositions.Add(titleRect);
 
                     //define the size of the fixed text box
-                    Size detailSizes = gfx.MeasureString(summary.GetDetail().ToString(), font2).ToSize();
+                    Size detailSizes = gfx.MeasureString(summary.MemoryText.ToString(), font2).ToSize();
 
                     //define the rectangle location of the fixed text
                     Rectangle detailRects = new Rectangle((width - detailSizes.Width) / 2, titleRect.Height + pad, detailSizes.Width, detailSizes.Height);
@@ -914,10 +916,10 @@ public class MainForm : Form
                         gfx.DrawImage(m_bgImg, new Rectangle(0, 0, activeRectangle.Width, activeRectangle.Height), new Rectangle(0, 0, m_bgImg.Width, m_bgImg.Height), GraphicsUnit.Pixel);
 
                         //draw the title text
-                        gfx.DrawString(summary.GetTitle(), font, brash, itemPositions[0]);
+                        gfx.DrawString(summary.Title, font, brash, itemPositions[0]);
 
                         //draw the fixed text box
-                        gfx.DrawString(summary.GetDetail().ToString(), font2, brash, itemPositions[1]);
+                        gfx.DrawString(summary.MemoryText.ToString(), font2, brash, itemPositions[1]);
                     }
                 }
             }
@@ -1051,24 +1053,24 @@ public class MainForm : Form
         this.mAction.MenuItems.Add(new MenuItem() { Text = "-" });
         this.mAction.MenuItems.Add(this.mkiemtrafilevirus);
 
-        this.mAction.Text = LangProcess.Langs[6];
+        this.mAction.Text = Language.Strings[6];
         this.mAction.Popup += new System.EventHandler(this.mAction_Popup);
 
-        this.mRefresh.Text = LangProcess.Langs[8];
+        this.mRefresh.Text = Language.Strings[8];
         this.mRefresh.Click += new System.EventHandler(this.mUserTip_Click);
 
-        this.kt1.Text = LangProcess.Langs[2];
+        this.kt1.Text = Language.Strings[2];
         this.kt1.Click += new System.EventHandler(this.kt1_Click);
 
         this.poweroffMnu.Text = "-";
-        this.restartsDeviceMnu.Text = LangProcess.Langs[30];
+        this.restartsDeviceMnu.Text = Language.Strings[30];
         this.restartsDeviceMnu.Click += new System.EventHandler(this.restartsDeviceMnu_Click);
 
-        this.mAbout.Text = LangProcess.Langs[10];
+        this.mAbout.Text = Language.Strings[10];
         this.mAbout.Click += new System.EventHandler(this.AboutMenu_Click);
-        this.mkiemtrafilevirus.Text = LangProcess.Langs[7];
+        this.mkiemtrafilevirus.Text = Language.Strings[7];
         this.mkiemtrafilevirus.Click += new System.EventHandler(this.mApp_Close);
-        this.mHelp.Text = LangProcess.Langs[9];
+        this.mHelp.Text = Language.Strings[9];
         this.mHelp.Click += new System.EventHandler(this.mHelp_Click);
 
         this.AutoScaleDimensions = new System.Drawing.SizeF(96F, 96F);
@@ -1091,7 +1093,7 @@ public class MainForm : Form
             Invoke(new Action(MinimizeOnStart));
         }
 
-        foreach (Client client in processes)
+        foreach (TaskItem client in processes)
         {
             ClientDisplay simpleWindow = new ClientDisplay(client, client);
             simpleWindow.SetDrawFunction(new ClientDisplay.RenderDisplay(OnClientDisplayTextChange));

@@ -17,6 +17,8 @@ class Utilities
 
     public static uint SelectedProcessId = 0;
 
+    public static uint TotalMemory = 0;
+
     public const string RegistryKeyPath = @"HKEY_CURRENT_USER\Software\MMTaskManager";
     public const string ShortcutName = @"MMTaskManager.lnk";
     public const string ExeName = "MMTaskManager.exe";

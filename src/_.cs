@@ -7,8 +7,9 @@ using System.Reflection;
 using Microsoft.WindowsCE.Forms;
 using Microsoft.Win32;
 using System.IO;
+using MMTaskManager.Properties;
 
-class จ : System.Windows.Forms.Form {
+class InfoDialog : System.Windows.Forms.Form {
 
     #region Internal Classes
 
@@ -28,7 +29,7 @@ class จ : System.Windows.Forms.Form {
 
     #region Variables
 
-    private ขฆ sc;
+    private SquareGrid sc;
     private InputPanel ip;
     private System.Drawing.Size client_size;
     private string position_fix;
@@ -65,15 +66,15 @@ class จ : System.Windows.Forms.Form {
 
     #region Initialization
 
-    public จ(System.Windows.Forms.Form owner) {
+    public InfoDialog(System.Windows.Forms.Form owner) {
         this.MinimizeBox = false;
         this.ControlBox = false;
         this.Owner = owner;
 
         System.Windows.Forms.MainMenu menu = new System.Windows.Forms.MainMenu() ;
-        System.Windows.Forms.MenuItem menuItemSave = new System.Windows.Forms.MenuItem() { Text = ค.ข[22] } ;
+        System.Windows.Forms.MenuItem menuItemSave = new System.Windows.Forms.MenuItem() { Text = Language.Strings[22] } ;
         menuItemSave.Click += MenuSave_Click ;
-        System.Windows.Forms.MenuItem menuItemCancel = new System.Windows.Forms.MenuItem() { Text = ค.ข[23] } ;
+        System.Windows.Forms.MenuItem menuItemCancel = new System.Windows.Forms.MenuItem() { Text = Language.Strings[23] } ;
         menuItemCancel.Click += MenuCancel_Click ;
         menu.MenuItems.Add(menuItemSave);
         menu.MenuItems.Add(menuItemCancel);
@@ -89,10 +90,10 @@ class จ : System.Windows.Forms.Form {
         tb_delay = new TextBox();
         tb_delay.BorderStyle = System.Windows.Forms.BorderStyle.None;
         
-        sc = new ขฆ(Color.White) ;
+        sc = new SquareGrid(Color.White) ;
         sc.Size = this.Size;
-        sc.ฃ(Setting_Click);
-        sc.ก(Setting_ButtonClick);
+        sc.ItemClicked(Setting_Click);
+        sc.SelectedItemChange(Setting_ButtonClick);
         this.Controls.Add(sc);
 
         this.Load += Form_Load ;
@@ -104,23 +105,23 @@ class จ : System.Windows.Forms.Form {
         try {
             bmpCheckBox = Resources.check;
             bmpUnCheckBox = Resources.uncheck;
-            position_fix = ต();
+            position_fix = getListFixPosition();
             tb_position_fix.Text = position_fix;
-            exclude_list = ด();
+            exclude_list = getExcludeList();
             tb_exclude_list.Text = exclude_list;
-            tb_delay.Text = ฏ().ToString();
-            tap_launch = ฒ();
-            confirm_close_all = ฑ();
-            close_on_x = ณ();
-            run_boot = ฎ();
-            show_mem = ฐ();
+            tb_delay.Text = LoadOnBootDelay().ToString();
+            tap_launch = SetHookStartKey();
+            confirm_close_all = ConfirmCloseAll();
+            close_on_x = getClickXAction();
+            run_boot = LoadOnBoot();
+            show_mem = ShowDetails();
 
             // The send-key shortcut counts as on only when Long_Send.lnk exists and its target is
             // this executable in quotes. A shortcut pointing at another program reads as off.
             if ( File.Exists(@"\Windows\Long_Send.lnk") ) {
                 StringBuilder buff = new StringBuilder(1024);
                 StringBuilder link = new StringBuilder(@"\Windows\Long_Send.lnk");
-                global::ช.SHGetShortcutTarget(link, buff, buff.Capacity);
+                MM.SHGetShortcutTarget(link, buff, buff.Capacity);
                 // The path is wrapped in quotes to match the quoted target string that the
                 // shortcut returns.
                 string exe = string.Format("\"{0}\"", Assembly.GetExecutingAssembly().ManifestModule.FullyQualifiedName);
@@ -134,7 +135,7 @@ class จ : System.Windows.Forms.Form {
             // settings and adding all rows to the list a second time.
             this.Load -= this.Form_Load;
         } catch (Exception ex) {
-            MessageBox.Show(ex.Message, ค.ข[24], MessageBoxButtons.OK, MessageBoxIcon.Exclamation, MessageBoxDefaultButton.Button1);
+            MessageBox.Show(ex.Message, Language.Strings[24], MessageBoxButtons.OK, MessageBoxIcon.Exclamation, MessageBoxDefaultButton.Button1);
         }
     }
 
@@ -144,118 +145,118 @@ class จ : System.Windows.Forms.Form {
     /// </summary>
     private void BuildSettings() {
         //title
-        ฑ title = new ฑ(ค.ข[10], ค.ข[10]);
-        title.ก(DrawTitle);
-        sc.ฌ(title);
+        ClientDisplay title = new ClientDisplay(Language.Strings[10], Language.Strings[10]);
+        title.SetDrawFunction(DrawTitle);
+        sc.AddClient(title);
 
         //checkbox
         CheckSetting status_info = new CheckSetting() ;
-        status_info.StatusText = ค.ข[32];
-        status_info.Name = ค.ข[33];
+        status_info.StatusText = Language.Strings[32];
+        status_info.Name = Language.Strings[33];
         status_info.Status = run_boot;
-        // Each CheckSetting instance is passed as both ฑ arguments; Setting_Click reads it back
-        // through item.ค().
+        // Each CheckSetting instance is passed as both ClientDisplay arguments; Setting_Click reads it back
+        // through item.GetTag().
         CheckSetting status = status_info;
-        ฑ status_setting = new ฑ(status, status);
-        status_setting.ก(DrawCheckSetting);
-        sc.ฌ(status_setting);
-        ฑ exclude_setting = new ฑ(ค.ข[34], ค.ข[35]);
-        exclude_setting.ก(DrawTextBoxSetting);
-        sc.ฌ(exclude_setting);
+        ClientDisplay status_setting = new ClientDisplay(status, status);
+        status_setting.SetDrawFunction(DrawCheckSetting);
+        sc.AddClient(status_setting);
+        ClientDisplay exclude_setting = new ClientDisplay(Language.Strings[34], Language.Strings[35]);
+        exclude_setting.SetDrawFunction(DrawTextBoxSetting);
+        sc.AddClient(exclude_setting);
         CheckSetting status_info1 = new CheckSetting() ;
-        status_info1.StatusText = ค.ข[19];
-        status_info1.Name = ค.ข[20];
+        status_info1.StatusText = Language.Strings[19];
+        status_info1.Name = Language.Strings[20];
         status_info1.Status = tap_launch;
         CheckSetting status1 = status_info1;
-        ฑ status_setting1 = new ฑ(status1, status1);
-        status_setting1.ก(DrawCheckSetting);
-        sc.ฌ(status_setting1);
+        ClientDisplay status_setting1 = new ClientDisplay(status1, status1);
+        status_setting1.SetDrawFunction(DrawCheckSetting);
+        sc.AddClient(status_setting1);
         CheckSetting status_info2 = new CheckSetting() ;
-        status_info2.StatusText = ค.ข[15];
-        status_info2.Name = ค.ข[16];
+        status_info2.StatusText = Language.Strings[15];
+        status_info2.Name = Language.Strings[16];
         status_info2.Status = close_on_x;
         CheckSetting status2 = status_info2;
-        ฑ status_setting2 = new ฑ(status2, status2);
-        status_setting2.ก(DrawCheckSetting);
-        sc.ฌ(status_setting2);
+        ClientDisplay status_setting2 = new ClientDisplay(status2, status2);
+        status_setting2.SetDrawFunction(DrawCheckSetting);
+        sc.AddClient(status_setting2);
         CheckSetting status_info3 = new CheckSetting() ;
-        status_info3.StatusText = ค.ข[13];
-        status_info3.Name = ค.ข[14];
+        status_info3.StatusText = Language.Strings[13];
+        status_info3.Name = Language.Strings[14];
         status_info3.Status = confirm_close_all;
         CheckSetting status3 = status_info3;
-        ฑ status_setting3 = new ฑ(status3, status3);
-        status_setting3.ก(DrawCheckSetting);
-        sc.ฌ(status_setting3);
+        ClientDisplay status_setting3 = new ClientDisplay(status3, status3);
+        status_setting3.SetDrawFunction(DrawCheckSetting);
+        sc.AddClient(status_setting3);
         CheckSetting status_info4 = new CheckSetting() ;
-        status_info4.StatusText = ค.ข[36];
-        status_info4.Name = ค.ข[37];
+        status_info4.StatusText = Language.Strings[36];
+        status_info4.Name = Language.Strings[37];
         status_info4.Status = show_mem;
         CheckSetting status4 = status_info4;
-        ฑ status_setting4 = new ฑ(status4, status4);
-        status_setting4.ก(DrawCheckSetting);
-        sc.ฌ(status_setting4);
+        ClientDisplay status_setting4 = new ClientDisplay(status4, status4);
+        status_setting4.SetDrawFunction(DrawCheckSetting);
+        sc.AddClient(status_setting4);
         CheckSetting status_info5 = new CheckSetting() ;
-        status_info5.StatusText = ค.ข[17];
-        status_info5.Name = ค.ข[18];
+        status_info5.StatusText = Language.Strings[17];
+        status_info5.Name = Language.Strings[18];
         status_info5.Status = run_menu;
         CheckSetting status5 = status_info5;
-        ฑ status_setting5 = new ฑ(status5, status5);
-        status_setting5.ก(DrawCheckSetting);
-        sc.ฌ(status_setting5);
+        ClientDisplay status_setting5 = new ClientDisplay(status5, status5);
+        status_setting5.SetDrawFunction(DrawCheckSetting);
+        sc.AddClient(status_setting5);
 
         //textbox
-        ฑ position_setting = new ฑ(ค.ข[11], ค.ข[11]);
-        position_setting.ก(DrawTextBoxSetting);
-        sc.ฌ(position_setting);
-        ฑ exclude_setting1 = new ฑ(ค.ข[12], ค.ข[12]);
-        exclude_setting1.ก(DrawTextBoxSetting);
-        sc.ฌ(exclude_setting1);
-        ฑ exclude_setting2 = new ฑ(ค.ข[21], ค.ข[21]);
-        exclude_setting2.ก(DrawButtonSetting);
-        sc.ฌ(exclude_setting2);
+        ClientDisplay position_setting = new ClientDisplay(Language.Strings[11], Language.Strings[11]);
+        position_setting.SetDrawFunction(DrawTextBoxSetting);
+        sc.AddClient(position_setting);
+        ClientDisplay exclude_setting1 = new ClientDisplay(Language.Strings[12], Language.Strings[12]);
+        exclude_setting1.SetDrawFunction(DrawTextBoxSetting);
+        sc.AddClient(exclude_setting1);
+        ClientDisplay exclude_setting2 = new ClientDisplay(Language.Strings[21], Language.Strings[21]);
+        exclude_setting2.SetDrawFunction(DrawButtonSetting);
+        sc.AddClient(exclude_setting2);
     }
 
     #endregion
 
     #region Event Handler
 
-    private void Setting_ButtonClick(ฑ item, ฐ button) {
-        // Only the button labelled ค.ข[21] is handled. It resets the exclude box to the built-in
+    private void Setting_ButtonClick(ClientDisplay item, ItemButton button) {
+        // Only the button labelled Language.Strings[21] is handled. It resets the exclude box to the built-in
         // list; nothing is saved until Save is chosen.
-        if (button.ข() == ค.ข[21]) {
-            // This default must stay identical to the one in ด(), or reset and first run would
+        if (button.GetText() == Language.Strings[21]) {
+            // This default must stay identical to the one in getExcludeList(), or reset and first run would
             // disagree.
             tb_exclude_list.Text = "gwes.exe;services.exe;shell32.exe;manila.exe;cprog.exe;nk.exe;filesys.exe;device.exe;";
         }
     }
     
-    private void Setting_Click(ฑ item) {
-        if (item.ค() != null) {
-            if (item.ค() is CheckSetting) {
-                CheckSetting status_info = (CheckSetting)item.ค();
+    private void Setting_Click(ClientDisplay item) {
+        if (item.GetTag() != null) {
+            if (item.GetTag() is CheckSetting) {
+                CheckSetting status_info = (CheckSetting)item.GetTag();
                 // Flips the shared CheckSetting object. BuildSettings passes the same instance as
-                // both ฑ arguments, so the drawing code sees the new state too.
+                // both ClientDisplay arguments, so the drawing code sees the new state too.
                 status_info.Status = !status_info.Status;
 
                 // A row is matched to its field by its title string, so each CheckSetting title
-                // must stay distinct and equal to the ค.ข entry used in BuildSettings.
-                if (status_info.StatusText == ค.ข[15]) {//close on x
+                // must stay distinct and equal to the Language.Strings entry used in BuildSettings.
+                if (status_info.StatusText == Language.Strings[15]) {//close on x
                     close_on_x = status_info.Status;
-                } else if (status_info.StatusText == ค.ข[17]) {//send key shortcut
+                } else if (status_info.StatusText == Language.Strings[17]) {//send key shortcut
                     run_menu = status_info.Status;
-                } else if (status_info.StatusText == ค.ข[19]) {//tap launch
+                } else if (status_info.StatusText == Language.Strings[19]) {//tap launch
                     tap_launch = status_info.Status;
-                } else if (status_info.StatusText == ค.ข[13]) {//confirm close all
+                } else if (status_info.StatusText == Language.Strings[13]) {//confirm close all
                     confirm_close_all = status_info.Status;
-                } else if (status_info.StatusText == ค.ข[32]) {//load on boot
+                } else if (status_info.StatusText == Language.Strings[32]) {//load on boot
                     run_boot = status_info.Status;
-                } else if (status_info.StatusText == ค.ข[36]) {//show process memory
+                } else if (status_info.StatusText == Language.Strings[36]) {//show process memory
                     show_mem = status_info.Status;
                 }
               
                 // Redraws the toggled row at its current width and position, with the last two
                 // flags forcing layout and refresh so the checkbox bitmap changes.
-                item.ท(item.ฒ().Width, item.ง(), true, true);
+                item.UpdateDisplayGrid(item.GetBounds().Width, item.GetTop(), true, true);
             }
         }
     }
@@ -277,16 +278,16 @@ class จ : System.Windows.Forms.Form {
             if (c != null) {
                 // Finds the row whose hosted control is the focused text box, so only that row
                 // decides whether the list must scroll.
-                ฑ info = sc.ถ().Find((ฑ i) => { return i.ฎ() != null && i.ฎ() == c; });
+                ClientDisplay info = sc.GetAllItems().Find((ClientDisplay i) => { return i.GetControl() != null && i.GetControl() == c; });
                 if (info != null) {
-                    Rectangle cri = info.ฒ();
+                    Rectangle cri = info.GetBounds();
                     int bottom = cri.Y + cri.Height;
 
                     if (bottom > ip.VisibleDesktop.Height) {
                         // Shifts the first row by a negative amount equal to how far the focused
                         // box's bottom lies below the visible desktop. For example, bottom 300
                         // with a visible height of 250 gives -50.
-                        sc.ถ()[0].ต(ip.VisibleDesktop.Height - bottom);
+                        sc.GetAllItems()[0].SetTop(ip.VisibleDesktop.Height - bottom);
                     }
                 }
             }
@@ -371,15 +372,15 @@ class จ : System.Windows.Forms.Form {
             string exe = string.Format("\"{0}\"", Assembly.GetExecutingAssembly().ManifestModule.FullyQualifiedName);
 
             // The startup shortcut is always recreated with a "startup" argument, taking the path
-            // from ขฅ.ก(). Any existing link is deleted first because SHCreateShortcut is given a
+            // from Utilities.GetAppDirectory(). Any existing link is deleted first because SHCreateShortcut is given a
             // path that already exists.
             if (run_boot) {
                 StringBuilder src_lnk = new StringBuilder(Path.Combine(startup_lnk_path, "MMTaskManager.lnk"));
-                StringBuilder src_exe = new StringBuilder(string.Format("\"{0}\" startup", Path.Combine(ขฅ.ก(), "MMTaskManager.exe")));
+                StringBuilder src_exe = new StringBuilder(string.Format("\"{0}\" startup", Path.Combine(Utilities.GetAppDirectory(), "MMTaskManager.exe")));
                 if (File.Exists(src_lnk.ToString())) {
                     File.Delete(src_lnk.ToString());
                 }
-                global::ช.SHCreateShortcut(src_lnk, src_exe);
+                MM.SHCreateShortcut(src_lnk, src_exe);
             } else {
                 // When boot loading is off, the startup link is deleted without an existence
                 // check.
@@ -394,11 +395,11 @@ class จ : System.Windows.Forms.Form {
                 if (File.Exists(src_lnk.ToString())) {
                     File.Delete(src_lnk.ToString());
                 }
-                global::ช.SHCreateShortcut(src_lnk, src_exe);
+                MM.SHCreateShortcut(src_lnk, src_exe);
             } else if (File.Exists(@"\Windows\Long_Send.lnk")) {
                 StringBuilder buff = new StringBuilder(1024);
                 StringBuilder link = new StringBuilder(@"\Windows\Long_Send.lnk");
-                global::ช.SHGetShortcutTarget(link, buff, buff.Capacity);
+                MM.SHGetShortcutTarget(link, buff, buff.Capacity);
                 if (exe.Equals(buff.ToString())) {
                     File.Delete(@"\Windows\Long_Send.lnk");
                 }
@@ -406,13 +407,13 @@ class จ : System.Windows.Forms.Form {
 
             // Pushes the new lists and flags to the native hook so they take effect without a
             // restart.
-            global::ช.MMSetExcludeList(fix_list);
-            global::ช.MMSetPositionFixList(position_list);
-            global::ช.MMStartTaskbarHook(tap_launch);
-            global::ช.MMSetCloseOnX(close_on_x);
-            MessageBox.Show(ค.ข[28], ค.ข[29], MessageBoxButtons.OK, MessageBoxIcon.Exclamation, MessageBoxDefaultButton.Button1);
+            MM.MMSetExcludeList(fix_list);
+            MM.MMSetPositionFixList(position_list);
+            MM.MMStartTaskbarHook(tap_launch);
+            MM.MMSetCloseOnX(close_on_x);
+            MessageBox.Show(Language.Strings[28], Language.Strings[29], MessageBoxButtons.OK, MessageBoxIcon.Exclamation, MessageBoxDefaultButton.Button1);
         } catch (Exception ex) {
-            MessageBox.Show(ex.Message, ค.ข[24], MessageBoxButtons.OK, MessageBoxIcon.Exclamation, MessageBoxDefaultButton.Button1);
+            MessageBox.Show(ex.Message, Language.Strings[24], MessageBoxButtons.OK, MessageBoxIcon.Exclamation, MessageBoxDefaultButton.Button1);
         }
         // OK is set even after a caught exception, so the dialog closes whether or not every step
         // succeeded.
@@ -423,11 +424,11 @@ class จ : System.Windows.Forms.Form {
 
     #region Drawing
 
-    private void DrawTextBoxSetting(int width, bool draw, bool layout, bool pressed, List<ฐ> buttons, List<System.Drawing.Rectangle> areas, ref System.Drawing.Bitmap image, object data, bool refresh, ref System.Drawing.Rectangle bounds, ref System.Windows.Forms.Control control) {
+    private void DrawTextBoxSetting(int width, bool draw, bool layout, bool pressed, List<ItemButton> buttons, List<System.Drawing.Rectangle> areas, ref System.Drawing.Bitmap image, object data, bool refresh, ref System.Drawing.Rectangle bounds, ref System.Windows.Forms.Control control) {
         Graphics g = null;
         Bitmap bmp = null;
         Font f = null;
-        int gap = ขฆ.df;
+        int gap = SquareGrid.DISPLAY_PADDING;
         SolidBrush sbText = null;
         Pen pLine = null;
 
@@ -451,15 +452,15 @@ class จ : System.Windows.Forms.Form {
                     Rectangle crsFill = new Rectangle(crsTxt.X, crsTxt.Y + crsTxt.Height + gap*2, width - gap*6, szTxt.Height + gap*4);
                     areas.Add(crsFill);
 
-                    // Label text picks the edit box: ค.ข[11] binds tb_exclude_list and ค.ข[12]
-                    // binds tb_position_fix, while ค.ข[34] binds tb_delay. A label matching none
+                    // Label text picks the edit box: Language.Strings[11] binds tb_exclude_list and Language.Strings[12]
+                    // binds tb_position_fix, while Language.Strings[34] binds tb_delay. A label matching none
                     // leaves control as passed in, and a null control then throws into the empty
                     // catch, leaving the row unlaid.
-                    if (txt.Equals(ค.ข[11])) {
+                    if (txt.Equals(Language.Strings[11])) {
                         control = tb_exclude_list;
-                    } else if (txt.Equals(ค.ข[12])) {
+                    } else if (txt.Equals(Language.Strings[12])) {
                         control = tb_position_fix;
-                    } else if (txt.Equals(ค.ข[34])) {
+                    } else if (txt.Equals(Language.Strings[34])) {
                         control = tb_delay;
                     }
 
@@ -468,7 +469,7 @@ class จ : System.Windows.Forms.Form {
                     // image.
                     control.Location = new System.Drawing.Point(crsFill.X + gap + 2, bounds.Y + crsFill.Y + gap*2);
                     // The text box is sized to the fill area minus one gap on each side, so it
-                    // sits inside the rounded frame drawn by น.จ rather than over its border.
+                    // sits inside the rounded frame drawn by ImageHelper.DrawRoundedRectangle rather than over its border.
                     control.Size = new Size(crsFill.Width - gap*2, crsFill.Height - gap*2);
 
                     bounds = new Rectangle(bounds.X, bounds.Y, width, crsTxt.Height + crsFill.Height + gap*10);
@@ -487,14 +488,14 @@ class จ : System.Windows.Forms.Form {
 
                     g.Dispose();
                     g = Graphics.FromImage(image);
-                    g.Clear(ขฅ.ด);
+                    g.Clear(Utilities.BackgroundColor);
                     g.DrawLine(pLine, 0, bounds.Height - 1, bounds.Width, bounds.Height - 1);
 
                     g.DrawString(txt, f, sbText, areas[0]);
 
-                    น.จ(g, Color.Gray, Color.White, areas[1], new System.Drawing.Size(ขฆ.dg, ขฆ.dg));
+                    ImageHelper.DrawRoundedRectangle(g, Color.Gray, Color.White, areas[1], new System.Drawing.Size(SquareGrid.CORNER_SIZE, SquareGrid.CORNER_SIZE));
                     // Hands the hosted text box to the list control for every draw pass.
-                    sc.ณ(control);
+                    sc.AddControl(control);
                 }
             }
         } catch {
@@ -508,11 +509,11 @@ class จ : System.Windows.Forms.Form {
         }
     }
 
-    private void DrawTitle(int width, bool draw, bool layout, bool pressed, List<ฐ> buttons, List<System.Drawing.Rectangle> areas, ref System.Drawing.Bitmap image, object data, bool refresh, ref System.Drawing.Rectangle bounds, ref System.Windows.Forms.Control control) {
+    private void DrawTitle(int width, bool draw, bool layout, bool pressed, List<ItemButton> buttons, List<System.Drawing.Rectangle> areas, ref System.Drawing.Bitmap image, object data, bool refresh, ref System.Drawing.Rectangle bounds, ref System.Windows.Forms.Control control) {
         Font f = null;
         Graphics g = null;
         Bitmap bmp = null;
-        int gap = ขฆ.df;
+        int gap = SquareGrid.DISPLAY_PADDING;
         SolidBrush sbText = null;
         
         try {
@@ -533,7 +534,7 @@ class จ : System.Windows.Forms.Form {
                 g = Graphics.FromImage(image);
 
                 g.Clear(Color.FromArgb(100,100,100));
-                น.ฃ(g, new Rectangle(0, 0, bounds.Width, bounds.Height / 2), Color.FromArgb(175,175,175), Color.FromArgb(100,100,100), global::ต.ข);
+                ImageHelper.FillGradient(g, new Rectangle(0, 0, bounds.Width, bounds.Height / 2), Color.FromArgb(175,175,175), Color.FromArgb(100,100,100), GradientDirection.Vertical);
 
                 g.DrawString(txt, f, sbText, (float)((bounds.Width - szTxt.Width) / 2), (float)((bounds.Height - szTxt.Height) / 2));
             }
@@ -547,13 +548,13 @@ class จ : System.Windows.Forms.Form {
         }
     }
 
-    private void DrawCheckSetting(int width, bool draw, bool layout, bool pressed, List<ฐ> buttons, List<System.Drawing.Rectangle> areas, ref System.Drawing.Bitmap image, object data, bool refresh, ref System.Drawing.Rectangle bounds, ref System.Windows.Forms.Control control) {
+    private void DrawCheckSetting(int width, bool draw, bool layout, bool pressed, List<ItemButton> buttons, List<System.Drawing.Rectangle> areas, ref System.Drawing.Bitmap image, object data, bool refresh, ref System.Drawing.Rectangle bounds, ref System.Windows.Forms.Control control) {
         Font fTitle = null;
         Font fDesc = null;
         Graphics g = null;
         Bitmap bmp = null;
         Bitmap bmpStatus = null;
-        int gap = ขฆ.df;
+        int gap = SquareGrid.DISPLAY_PADDING;
         SolidBrush sbText = null;
         SolidBrush sbHelp = null;
         Pen pLine = null;
@@ -575,13 +576,13 @@ class จ : System.Windows.Forms.Form {
                 if (layout) {
                     areas.Clear();
                     buttons.Clear();
-                    // When ขฆ.de is false, the checkbox bitmap is shown at half its size.
-                    Size szBmpDisplay = new Size(ขฆ.de ? bmpStatus.Width : bmpStatus.Width / 2, ขฆ.de ? bmpStatus.Height : bmpStatus.Height / 2);
+                    // When SquareGrid._IsHighQualityImage is false, the checkbox bitmap is shown at half its size.
+                    Size szBmpDisplay = new Size(SquareGrid._IsHighQualityImage ? bmpStatus.Width : bmpStatus.Width / 2, SquareGrid._IsHighQualityImage ? bmpStatus.Height : bmpStatus.Height / 2);
                     int maxTitleWidth = width - szBmpDisplay.Width - gap*8;
-                    // Help holds Name wrapped by ขฅ.ข to the width left of the checkbox. When it
+                    // Help holds Name wrapped by Utilities.WrapText to the width left of the checkbox. When it
                     // is empty, "TEMP" is measured so the description line still gets one line of
                     // height.
-                    status.Help = ขฅ.ข(status.Name, fDesc, maxTitleWidth);
+                    status.Help = Utilities.WrapText(status.Name, fDesc, maxTitleWidth);
                     Size szTxtTitle = g.MeasureString(status.StatusText, fTitle).ToSize();
                     
                     Rectangle crsTxtTitle = new Rectangle(gap*3, gap*4, maxTitleWidth, szTxtTitle.Height);
@@ -617,12 +618,12 @@ class จ : System.Windows.Forms.Form {
 
                         g.Dispose();
                         g = Graphics.FromImage(image);
-                        g.Clear(ขฅ.ด);
+                        g.Clear(Utilities.BackgroundColor);
                         g.DrawLine(pLine, 0, bounds.Height - 1, bounds.Width, bounds.Height - 1);
 
                         // The draw step reads areas by index: 0 is the title, 1 the description
                         // and 2 the checkbox. The layout step must add them in that order.
-                        น.ข(g, bmpStatus, areas[2]);
+                        ImageHelper.DrawTransparent(g, bmpStatus, areas[2]);
                         g.DrawString(status.StatusText, fTitle, sbText, areas[0]);
                         g.DrawString(status.Name, fDesc, sbHelp, areas[1]);
                     }
@@ -641,11 +642,11 @@ class จ : System.Windows.Forms.Form {
         }
     }
 
-    private void DrawButtonSetting(int width, bool draw, bool layout, bool pressed, List<ฐ> buttons, List<System.Drawing.Rectangle> areas, ref System.Drawing.Bitmap image, object data, bool refresh, ref System.Drawing.Rectangle bounds, ref System.Windows.Forms.Control control) {
+    private void DrawButtonSetting(int width, bool draw, bool layout, bool pressed, List<ItemButton> buttons, List<System.Drawing.Rectangle> areas, ref System.Drawing.Bitmap image, object data, bool refresh, ref System.Drawing.Rectangle bounds, ref System.Windows.Forms.Control control) {
         Bitmap bmp = null;
         Graphics g = null;
         Font f = null;
-        int gap = ขฆ.df;
+        int gap = SquareGrid.DISPLAY_PADDING;
         SolidBrush sbText = null;
         Pen pLine = null;
         
@@ -661,15 +662,15 @@ class จ : System.Windows.Forms.Form {
                     areas.Clear();
                     buttons.Clear();
                     
-                    ฐ btn1 = new ฐ();
-                    btn1.ก(txt);
-                    btn1.ฉ(g.MeasureString(btn1.ข(), f).ToSize());
-                    btn1.ฃ(new Rectangle((width - btn1.ช().Width) / 2, gap*6, btn1.ช().Width, btn1.ช().Height));
-                    btn1.ฅ(false);
+                    ItemButton btn1 = new ItemButton();
+                    btn1.SetText(txt);
+                    btn1.SetSize(g.MeasureString(btn1.GetText(), f).ToSize());
+                    btn1.SetRectangle(new Rectangle((width - btn1.GetSize().Width) / 2, gap*6, btn1.GetSize().Width, btn1.GetSize().Height));
+                    btn1.SetPressed(false);
 
                     buttons.Add(btn1);
 
-                    bounds = new Rectangle(bounds.X, bounds.Y, width, btn1.ค().Height + gap*12);
+                    bounds = new Rectangle(bounds.X, bounds.Y, width, btn1.GetRectangle().Height + gap*12);
                 }
                 
                 if (draw) {
@@ -680,24 +681,24 @@ class จ : System.Windows.Forms.Form {
                         forceDrawBg = true;
                     }
 
-                    ฐ btnResult = buttons[0];
+                    ItemButton btnResult = buttons[0];
                     // The button row is repainted only when the button reports a change or the
-                    // image was just rebuilt. ฆ() chooses the pressed or normal frame colours.
-                    if (btnResult.จ() || forceDrawBg) {
+                    // image was just rebuilt. IsPressed() chooses the pressed or normal frame colours.
+                    if (btnResult.NeedRebuildBoundImage() || forceDrawBg) {
                         sbText = new SolidBrush(Color.White);
                         pLine = new Pen(Color.LightGray);
 
                         g.Dispose();
                         g = Graphics.FromImage(image);
-                        g.Clear(ขฅ.ด);
+                        g.Clear(Utilities.BackgroundColor);
                         g.DrawLine(pLine, 0, bounds.Height - 1, bounds.Width, bounds.Height - 1);
 
-                        if (btnResult.ฆ()) {
-                            น.ฅ(g, new Rectangle(btnResult.ค().X - gap*2, btnResult.ค().Y - gap*2, btnResult.ค().Width + gap*4, btnResult.ค().Height + gap*4), Color.Black, Color.LightGray, Color.LightGray, new System.Drawing.Size(ขฆ.dg, ขฆ.dg));
+                        if (btnResult.IsPressed()) {
+                            ImageHelper.DrawRoundedButton(g, new Rectangle(btnResult.GetRectangle().X - gap*2, btnResult.GetRectangle().Y - gap*2, btnResult.GetRectangle().Width + gap*4, btnResult.GetRectangle().Height + gap*4), Color.Black, Color.LightGray, Color.LightGray, new System.Drawing.Size(SquareGrid.CORNER_SIZE, SquareGrid.CORNER_SIZE));
                         } else {
-                            น.ฅ(g, new Rectangle(btnResult.ค().X - gap*2, btnResult.ค().Y - gap*2, btnResult.ค().Width + gap*4, btnResult.ค().Height + gap*4), Color.LightGray, Color.Black, Color.Black, new System.Drawing.Size(ขฆ.dg, ขฆ.dg));
+                            ImageHelper.DrawRoundedButton(g, new Rectangle(btnResult.GetRectangle().X - gap*2, btnResult.GetRectangle().Y - gap*2, btnResult.GetRectangle().Width + gap*4, btnResult.GetRectangle().Height + gap*4), Color.LightGray, Color.Black, Color.Black, new System.Drawing.Size(SquareGrid.CORNER_SIZE, SquareGrid.CORNER_SIZE));
                         }
-                        g.DrawString(btnResult.ข(), f, sbText, btnResult.ค());
+                        g.DrawString(btnResult.GetText(), f, sbText, btnResult.GetRectangle());
                     }
                 }
             }
@@ -718,7 +719,7 @@ class จ : System.Windows.Forms.Form {
     /// The list is resized only when the form size actually changes, which avoids extra relayouts.
     /// </summary>
     private void Form_Resize(object sender, System.EventArgs e) {
-        System.Drawing.Size cSize = ((จ)sender).Size;
+        System.Drawing.Size cSize = ((InfoDialog)sender).Size;
         if (!client_size.Equals(cSize)) {
             sc.Size = cSize;
             client_size = cSize;
@@ -731,7 +732,7 @@ class จ : System.Windows.Forms.Form {
     /// These readers fall back to their defaults when a value is missing or not an int: true for
     /// the flags and 15 for the delay. Any nonzero value counts as on.
     /// </summary>
-    public static bool ฎ() {
+    public static bool LoadOnBoot() {
         bool result = true;
         try {
             result = ((int)Registry.GetValue(@"HKEY_CURRENT_USER\Software\MMTaskManager", "LoadOnBoot", 1) == 0 ? false : true);
@@ -741,7 +742,7 @@ class จ : System.Windows.Forms.Form {
         return result;
     }
 
-    public static int ฏ() {
+    public static int LoadOnBootDelay() {
         int result = 15;
         try {
             result = (int)Registry.GetValue(@"HKEY_CURRENT_USER\Software\MMTaskManager", "LoadOnBootDelay", 15);
@@ -751,7 +752,7 @@ class จ : System.Windows.Forms.Form {
         return result;
     }
 
-    public static bool ฐ() {
+    public static bool ShowDetails() {
         bool result = true;
         try {
             result = ((int)Registry.GetValue(@"HKEY_CURRENT_USER\Software\MMTaskManager", "ShowProcessMemory", 1) == 0 ? false : true);
@@ -761,7 +762,7 @@ class จ : System.Windows.Forms.Form {
         return result;
     }
 
-    public static bool ฑ() {
+    public static bool ConfirmCloseAll() {
         bool result = true;
         try {
             result = ((int)Registry.GetValue(@"HKEY_CURRENT_USER\Software\MMTaskManager", "ConfirmCloseAll", 1) == 0 ? false : true);
@@ -771,7 +772,7 @@ class จ : System.Windows.Forms.Form {
         return result;
     }
 
-    public static bool ฒ() {
+    public static bool SetHookStartKey() {
         bool result = true;
         try {
             result = ((int)Registry.GetValue(@"HKEY_CURRENT_USER\Software\MMTaskManager", "TapLaunch", 1) == 0 ? false : true);
@@ -781,7 +782,7 @@ class จ : System.Windows.Forms.Form {
         return result;
     }
 
-    public static bool ณ() {
+    public static bool getClickXAction() {
         bool result = true;
         try {
             result = ((int)Registry.GetValue(@"HKEY_CURRENT_USER\Software\MMTaskManager", "CloseOnX", 1) == 0 ? false : true);
@@ -795,7 +796,7 @@ class จ : System.Windows.Forms.Form {
     /// A missing, null or unreadable value gives the built-in exclude list; the result is always
     /// lowercase.
     /// </summary>
-    public static string ด() {
+    public static string getExcludeList() {
         string list = string.Empty;
         try {
             list = (string)Registry.GetValue(@"HKEY_CURRENT_USER\Software\MMTaskManager", "ExcludeList", "gwes.exe;services.exe;shell32.exe;manila.exe;cprog.exe;nk.exe;filesys.exe;device.exe;");
@@ -811,7 +812,7 @@ class จ : System.Windows.Forms.Form {
     /// <summary>
     /// A missing or unreadable value gives an empty position-fix list, also lowercased.
     /// </summary>
-    public static string ต() {
+    public static string getListFixPosition() {
         string list = string.Empty;
         try {
             list = (string)Registry.GetValue(@"HKEY_CURRENT_USER\Software\MMTaskManager", "PositionFix", String.Empty);

@@ -23,6 +23,8 @@ public class App
 
 	public int ProcessId;
 
+	public string MemoryUsage { get; set; }
+
 	public App()
 	{
 		this.Title = string.Empty;
@@ -38,52 +40,52 @@ public class App
 		App app = null;
 		// GetWindow with 0 (GW_HWNDFIRST) starts the walk, and 2 (GW_HWNDNEXT) steps to the next
 		// sibling until none remain.
-		hwnd = NativeMethods_Win32.GetWindow(ownerHandle, 0U);
-		for (; hwnd != IntPtr.Zero; hwnd = NativeMethods_Win32.GetWindow(hwnd, 2U))
+		hwnd = MM.GetWindow(ownerHandle, 0U);
+		for (; hwnd != IntPtr.Zero; hwnd = MM.GetWindow(hwnd, 2U))
 		{
 			// Only visible top-level windows count as applications. Child windows and hidden
 			// windows are skipped.
-			if (NativeMethods_Win32.IsWindow(hwnd) && NativeMethods_Win32.IsWindowVisible(hwnd) && NativeMethods_Win32.GetParent(hwnd) == IntPtr.Zero)
+			if (MM.IsWindow(hwnd) && MM.IsWindowVisible(hwnd) && MM.GetParent(hwnd) == IntPtr.Zero)
 			{
 				IntPtr length = IntPtr.Zero;
 				// WM_GETTEXTLENGTH with a 5-second timeout, so a hung window cannot block the
 				// listing for longer than that.
-				NativeMethods_Win32.SendMessageTimeout(hwnd, 14U, 0U, null, 0U, 5000U, out length);
+				MM.SendMessageTimeout(hwnd, 14U, 0U, null, 0U, 5000U, out length);
 				if (length.ToInt32() > 0)
 				{
 					// One extra character makes room for the terminating null that WM_GETTEXT
 					// writes.
 					StringBuilder text = new StringBuilder(length.ToInt32() + 1);
-					NativeMethods_Win32.SendMessageTimeout(hwnd, 13U, (uint)(length.ToInt32() + 1), text, 0U, 5000U, out length);
+					MM.SendMessageTimeout(hwnd, 13U, (uint)(length.ToInt32() + 1), text, 0U, 5000U, out length);
 					// Windows whose titles are blank or only whitespace are left out of the list.
 					if (!string.IsNullOrEmpty(text.ToString().Trim()))
 					{
 						app = new App();
 						app.Handle = hwnd;
 						app.Title = text.ToString();
-						NativeMethods_Win32.GetWindowThreadProcessId(hwnd, out app.ProcessId);
+						MM.GetWindowThreadProcessId(hwnd, out app.ProcessId);
 						list.Add(app);
 					}
 				}
 			}
-			NativeMethods_Win32.CloseHandle(hwnd);
+			MM.CloseHandle(hwnd);
 		}
-		NativeMethods_Win32.CloseHandle(hwnd);
+		MM.CloseHandle(hwnd);
 		return list;
 	}
 
 	public static IntPtr GetAppIcon(string path, bool largeIcon)
 	{
-		NativeMethods_Win32.SHFILEINFO shfileinfo = default(NativeMethods_Win32.SHFILEINFO);
+		MM.SHFILEINFO shfileinfo = default(MM.SHFILEINFO);
 		if (largeIcon)
 		{
 			// 256 is SHGFI_ICON and 257 adds SHGFI_SMALLICON. If the lookup fails, hIcon stays
 			// IntPtr.Zero.
-			NativeMethods_Win32.SHGetFileInfo(path, 0U, ref shfileinfo, (uint)Marshal.SizeOf(shfileinfo), 256U);
+			MM.SHGetFileInfo(path, 0U, ref shfileinfo, (uint)Marshal.SizeOf(shfileinfo), 256U);
 		}
 		else
 		{
-			NativeMethods_Win32.SHGetFileInfo(path, 0U, ref shfileinfo, (uint)Marshal.SizeOf(shfileinfo), 257U);
+			MM.SHGetFileInfo(path, 0U, ref shfileinfo, (uint)Marshal.SizeOf(shfileinfo), 257U);
 		}
 		return shfileinfo.hIcon;
 	}
@@ -209,20 +211,20 @@ internal class TaskItem
 {
 	public App App { get; set; }
 
-	public ProcessEntry Process { get; set; }
+	public MyProcess Process { get; set; }
 
-	public bool Checked { get; set; }
+	public bool Excluded { get; set; }
 
 	public void Close()
 	{
-		if (this.App.Handle != IntPtr.Zero || this.Process.ProcessId != IntPtr.Zero)
+		if (this.App.Handle != IntPtr.Zero || this.Process.GetpID() != IntPtr.Zero)
 		{
-			NativeMethods_Win32.DestroyWindow(this.App.Handle);
+			MM.DestroyWindow(this.App.Handle);
 			// Access right 1 is PROCESS_TERMINATE, which is all that TerminateProcess needs.
-			IntPtr intPtr = NativeMethods_Win32.OpenProcess(1, false, this.Process.ProcessId.ToInt32());
-			NativeMethods_Win32.TerminateProcess(intPtr, 0);
-			NativeMethods_Win32.CloseHandle(this.App.Handle);
-			NativeMethods_Win32.CloseHandle(intPtr);
+			IntPtr intPtr = MM.OpenProcess(1, false, this.Process.GetpID().ToInt32());
+			MM.TerminateProcess(intPtr, 0);
+			MM.CloseHandle(this.App.Handle);
+			MM.CloseHandle(intPtr);
 		}
 	}
 }
@@ -237,13 +239,13 @@ internal class MemoryInfo
 	{
 		this.Title = string.Format("{0} {1}", "MMTaskManager", "2.3.101010");
 		this.MemoryText = new StringBuilder();
-		Globals.TotalMemory = this.BuildMemoryText(this.MemoryText);
+		Utilities.TotalMemory = this.BuildMemoryText(this.MemoryText);
 	}
 
 	public void Refresh()
 	{
 		this.MemoryText.Remove(0, this.MemoryText.Length);
-		Globals.TotalMemory = this.BuildMemoryText(this.MemoryText);
+		Utilities.TotalMemory = this.BuildMemoryText(this.MemoryText);
 	}
 
 	/// <summary>
@@ -251,7 +253,7 @@ internal class MemoryInfo
 	/// </summary>
 	private uint BuildMemoryText(StringBuilder text)
 	{
-		NativeMethods_Win32.SMEMORYSTATUS smemorystatus = default(NativeMethods_Win32.SMEMORYSTATUS);
+		MM.SMEMORYSTATUS smemorystatus = default(MM.SMEMORYSTATUS);
 		if (this.GetMemoryStatus(ref smemorystatus))
 		{
 			int num = 0;
@@ -296,7 +298,7 @@ internal class MemoryInfo
 		return smemorystatus.dwTotalPhys;
 	}
 
-	private bool GetMemoryStatus(ref NativeMethods_Win32.SMEMORYSTATUS status)
+	private bool GetMemoryStatus(ref MM.SMEMORYSTATUS status)
 	{
 		bool result = true;
 		// 32 is the size of the MEMORYSTATUS structure, eight 32-bit fields, which
@@ -304,7 +306,7 @@ internal class MemoryInfo
 		status.dwLength = 32U;
 		try
 		{
-			NativeMethods_Win32.GlobalMemoryStatus(ref status);
+			MM.GlobalMemoryStatus(ref status);
 		}
 		catch
 		{
