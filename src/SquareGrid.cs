@@ -354,7 +354,8 @@ class SquareGrid : Control
         }
         else
         {
-            clickTimer.Enabled = false;
+            // A tap on another row ends the wait of the row tapped before.
+            ClickTimer_Tick(clickTimer, EventArgs.Empty);
             pendingClick = item;
             clickTimer.Enabled = true;
         }

@@ -200,4 +200,192 @@ public class JobTests : IDisposable
         Assert.Contains("ExitWindowsEx(2): a reboot was requested", err);
         form.Dispose();
     }
+
+    static InfoDialog Dialog()
+    {
+        return Application.OpenForms.OfType<InfoDialog>().FirstOrDefault(d => Ui.Rows(d).Count == 11);
+    }
+
+    /// <summary>
+    /// The settings row whose check setting or label is the given text.
+    /// </summary>
+    static ClientDisplay SettingRow(InfoDialog dialog, string text)
+    {
+        return Ui.Rows(dialog).First(r => text.Equals(r.GetTag()) || (r.GetTag() != null && text.Equals(r.GetTag().GetType().GetProperty("StatusText") == null ? null : r.GetTag().GetType().GetProperty("StatusText").GetValue(r.GetTag()))));
+    }
+
+    static bool Status(ClientDisplay row)
+    {
+        return (bool)row.GetTag().GetType().GetProperty("Status").GetValue(row.GetTag());
+    }
+
+    [Fact]
+    public void SettingsSavesTheRegistryAndShortcutsAndHandsThemToTheHook()
+    {
+        Directory.CreateDirectory(@"\Windows");
+        string startup = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Startup), "MMTaskManager.lnk");
+        string exe = Path.Combine(Utilities.GetAppDirectory(), "MMTaskManager.exe");
+        MainForm form = Ui.OpenMainForm();
+        InfoDialog dialog = null;
+        Stopwatch watch = new Stopwatch();
+        string err = Ui.Stderr(() =>
+        {
+            using (Ui.Steps steps = Ui.Run(
+                () => (dialog = Dialog()) != null,
+                Ui.Do(() =>
+                {
+                    ClientDisplay confirm = SettingRow(dialog, Language.Strings[13]);
+                    Ui.Tap(Ui.List(dialog), 10, confirm.GetTop() + 5);
+                    ClientDisplay sendKey = SettingRow(dialog, Language.Strings[17]);
+                    Ui.Tap(Ui.List(dialog), 10, sendKey.GetTop() + 5);
+                }),
+                () => !Status(SettingRow(dialog, Language.Strings[13])),
+                () => Status(SettingRow(dialog, Language.Strings[17])),
+                Ui.Do(() =>
+                {
+                    Ui.Field<TextBox>(dialog, "tb_delay").Text = "7";
+                    Ui.Field<TextBox>(dialog, "tb_exclude_list").Text = "Foo.exe";
+                    Ui.Field<TextBox>(dialog, "tb_position_fix").Text = " A.EXE ";
+                    ClientDisplay reset = SettingRow(dialog, Language.Strings[21]);
+                    Rectangle button = reset.GetButtons()[0].GetRectangle();
+                    Ui.Tap(Ui.List(dialog), button.X + 2, reset.GetTop() + button.Y + 2);
+                }),
+                Ui.Do(() => dialog.Menu.MenuItems[0].PerformClick())))
+            using (Ui.Steps answer = Ui.Answer(Language.Strings[29], DialogResult.OK))
+            {
+                Ui.Menu(form, Language.Strings[10]).PerformClick();
+                Assert.Equal(6, steps.Done);
+                Assert.Equal(1, answer.Done);
+            }
+        });
+        Assert.Equal(0, Registry.GetValue(Ui.Key, "ConfirmCloseAll", null));
+        Assert.Equal(1, Registry.GetValue(Ui.Key, "LoadOnBoot", null));
+        Assert.Equal(7, Registry.GetValue(Ui.Key, "LoadOnBootDelay", null));
+        Assert.Equal(Utilities.DefaultExcludeList, Registry.GetValue(Ui.Key, "ExcludeList", null));
+        Assert.Equal("a.exe;", Registry.GetValue(Ui.Key, "PositionFix", null));
+        Assert.Matches("^[0-9]+#\"" + exe + "\" startup$", File.ReadAllText(startup));
+        Assert.Matches("^[0-9]+#\"" + exe + "\"$", File.ReadAllText("/Windows/Long_Send.lnk"));
+        Assert.Contains("MMSetExcludeList(\"" + Utilities.DefaultExcludeList + "\")", err);
+        Assert.Contains("MMSetPositionFixList(\"a.exe;\")", err);
+        Assert.Contains("MMStartTaskbarHook(1)", err);
+        File.Delete(startup);
+        File.Delete("/Windows/Long_Send.lnk");
+        form.Dispose();
+    }
+
+    [Fact]
+    public void ExitStopsTheTaskbarHookAndEndsTheProgram()
+    {
+        MainForm form = null;
+        MethodInfo main = typeof(Program).GetMethod("Main", BindingFlags.Static | BindingFlags.NonPublic);
+        string err = Ui.Stderr(() =>
+        {
+            using (Ui.Run(
+                () => (form = Application.OpenForms.OfType<MainForm>().FirstOrDefault()) != null,
+                Ui.Do(() => Ui.Menu(form, Language.Strings[7]).PerformClick())))
+            {
+                main.Invoke(null, new object[] { new string[0] });
+            }
+        });
+        Assert.True(form.IsDisposed);
+        Assert.Contains("MMStartTaskbarHook(0)", err);
+        Assert.Contains("MMCleanupThreads()", err);
+    }
+
+    [Fact]
+    public void XButtonMinimizesActivationReloadsAndLosingFocusMinimizes()
+    {
+        MainForm form = Ui.OpenMainForm();
+        form.Close();
+        Assert.False(form.IsDisposed);
+        Assert.False(MM.IsWindowVisible(form.Handle));
+
+        MM.ShowWindow(form.Handle, 1);
+        string err = Ui.Stderr(() =>
+        {
+            Ui.Call(form, "OnActivated", EventArgs.Empty);
+            Ui.Call(form, "OnActivated", EventArgs.Empty);
+        });
+        Assert.Contains("MMSetExcludeList", err);
+        Assert.True(MM.IsWindowVisible(form.Handle));
+        Ui.Call(form, "OnDeactivate", EventArgs.Empty);
+        Assert.False(MM.IsWindowVisible(form.Handle));
+        Ui.WaitFor(() => Ui.Rows(form).Count == Ui.Field<List<TaskItem>>(form, "processes").Count + 1);
+        form.Dispose();
+    }
+
+    [Fact]
+    public void LanguageFileReplacesTheTexts()
+    {
+        List<string> english = new List<string>(Language.Strings);
+        string file = Path.Combine(Environment.CurrentDirectory, "language.ini");
+        File.WriteAllLines(file, new[] { "[Language]", "Name=Test", "Avail;Libre", "Total;Gesamt", "Close All;Tout fermer" });
+        try
+        {
+            MainForm form = Ui.OpenMainForm();
+            Assert.StartsWith("Libre:", ((MemoryInfo)Ui.Rows(form)[0].GetTag()).MemoryText.ToString());
+            Assert.Contains(" Gesamt:", ((MemoryInfo)Ui.Rows(form)[0].GetTag()).MemoryText.ToString());
+            Assert.NotNull(Ui.Menu(form, "Tout fermer"));
+            form.Dispose();
+        }
+        finally
+        {
+            File.Delete(file);
+            Language.Strings = english;
+        }
+    }
+
+    [Fact]
+    public void PngBesideTheProgramReplacesTheRowImage()
+    {
+        string file = Path.Combine(Utilities.GetAppDirectory(), Utilities.ProcessBgNormalImage);
+        using (Bitmap green = new Bitmap(8, 8))
+        {
+            using (Graphics g = Graphics.FromImage(green)) g.Clear(Color.FromArgb(255, 20, 200, 40));
+            green.Save(file, System.Drawing.Imaging.ImageFormat.Png);
+        }
+        try
+        {
+            Process program = Ui.StartWindow("Green program");
+            MainForm form = Ui.OpenMainForm();
+            Assert.Equal(Color.FromArgb(255, 20, 200, 40).ToArgb(), Ui.Field<Bitmap>(form, "m_normalImg").GetPixel(1, 1).ToArgb());
+            Assert.NotNull(Ui.Row(form, program).GetImage());
+            form.Dispose();
+        }
+        finally
+        {
+            File.Delete(file);
+        }
+    }
+
+    [Fact]
+    public void SoftKeyboardShrinksTheSettingsListAndScrollsTheFocusedBoxIntoView()
+    {
+        MainForm form = Ui.OpenMainForm();
+        InfoDialog dialog = null;
+        Microsoft.WindowsCE.Forms.InputPanel keyboard = null;
+        TextBox box = null;
+        Control list = null;
+        using (Ui.Steps steps = Ui.Run(
+            () => (dialog = Dialog()) != null,
+            Ui.Do(() =>
+            {
+                // Full screen, as on the device.
+                dialog.Bounds = Screen.PrimaryScreen.WorkingArea;
+                keyboard = Ui.Field<Microsoft.WindowsCE.Forms.InputPanel>(dialog, "ip");
+                box = Ui.Field<TextBox>(dialog, "tb_position_fix");
+                list = Ui.List(dialog);
+            }),
+            () => box.Focus() && box.Focused,
+            Ui.Do(() => keyboard.Enabled = true),
+            () => list.Height == keyboard.VisibleDesktop.Height && Ui.Rows(dialog).First(r => r.GetControl() == box).GetBounds().Bottom <= keyboard.VisibleDesktop.Height,
+            Ui.Do(() => keyboard.Enabled = false),
+            () => list.Size == dialog.Size,
+            Ui.Do(() => dialog.Menu.MenuItems[1].PerformClick())))
+        {
+            Ui.Menu(form, Language.Strings[10]).PerformClick();
+            Assert.Equal(8, steps.Done);
+        }
+        form.Dispose();
+    }
 }

@@ -49,7 +49,8 @@ static class Ui
 
     /// <summary>
     /// Runs the steps one after the other from a timer on this thread, each until it returns true;
-    /// they go on while a modal window that the test opened is up. Dispose stops them.
+    /// they go on while a modal window that the test opened is up. A step that throws, or steps
+    /// not done within 20 seconds, close the modal windows; Dispose stops them.
     /// </summary>
     public static Steps Run(params Func<bool>[] steps)
     {
@@ -65,17 +66,24 @@ static class Ui
 
         public Steps(Func<bool>[] steps)
         {
+            Stopwatch watch = Stopwatch.StartNew();
             timer.Interval = 100;
             timer.Tick += delegate
             {
                 try
                 {
                     if (next < steps.Length && steps[next]()) next++;
+                    if (next < steps.Length && watch.ElapsedMilliseconds > 20000) throw new TimeoutException("step " + next);
                 }
                 catch (Exception e)
                 {
                     Error = e;
-                    next = steps.Length;
+                    next = steps.Length + 1;
+                    foreach (Form form in Application.OpenForms.Cast<Form>().ToList())
+                    {
+                        if (form.Modal) form.DialogResult = DialogResult.Cancel;
+                        else form.Dispose();
+                    }
                 }
             };
             timer.Start();
@@ -148,17 +156,22 @@ static class Ui
 
     public static void Xdotool(string args)
     {
-        using (Process process = Process.Start(new ProcessStartInfo("xdotool", args) { UseShellExecute = false }))
+        using (Process process = Process.Start(new ProcessStartInfo("xdotool", args) { UseShellExecute = false, RedirectStandardOutput = true }))
         {
+            process.StandardOutput.ReadToEnd();
             if (!process.WaitForExit(10000)) throw new TimeoutException("xdotool " + args);
         }
     }
 
     /// <summary>
-    /// Ends what the tests started and is still running.
+    /// Closes the windows that are left, and ends what the tests started and is still running.
     /// </summary>
     public static void StopStarted()
     {
+        foreach (Form form in Application.OpenForms.Cast<Form>().ToList())
+        {
+            form.Dispose();
+        }
         foreach (Process process in started.Where(p => !p.HasExited))
         {
             process.Kill();
