@@ -201,11 +201,6 @@ public class JobTests : IDisposable
         form.Dispose();
     }
 
-    static InfoDialog Dialog()
-    {
-        return Application.OpenForms.OfType<InfoDialog>().FirstOrDefault(d => Ui.Rows(d).Count == 11);
-    }
-
     /// <summary>
     /// The settings row whose check setting or label is the given text.
     /// </summary>
@@ -231,7 +226,7 @@ public class JobTests : IDisposable
         string err = Ui.Stderr(() =>
         {
             using (Ui.Steps steps = Ui.Run(
-                () => (dialog = Dialog()) != null,
+                () => (dialog = Ui.SettingsDialog()) != null,
                 Ui.Do(() =>
                 {
                     ClientDisplay confirm = SettingRow(dialog, Language.Strings[13]);
@@ -367,7 +362,7 @@ public class JobTests : IDisposable
         TextBox box = null;
         Control list = null;
         using (Ui.Steps steps = Ui.Run(
-            () => (dialog = Dialog()) != null,
+            () => (dialog = Ui.SettingsDialog()) != null,
             Ui.Do(() =>
             {
                 // Full screen, as on the device.

@@ -206,6 +206,14 @@ static class Ui
     }
 
     /// <summary>
+    /// The settings dialog, once its rows are in.
+    /// </summary>
+    public static InfoDialog SettingsDialog()
+    {
+        return Application.OpenForms.OfType<InfoDialog>().FirstOrDefault(d => Rows(d).Count == 11);
+    }
+
+    /// <summary>
     /// The menu item with the given text, in the main menu or one level below.
     /// </summary>
     public static MenuItem Menu(Form form, string text)
