@@ -87,8 +87,6 @@ class ClientDisplay
     private List<ItemButton> buttons = new List<ItemButton>();
     private List<Rectangle> areas = new List<Rectangle>();
     private bool pressed;
-    // The width of the last layout; -1 until the first one.
-    private int layoutWidth = -1;
 
     public ClientDisplay(object data, object tag)
     {
@@ -156,9 +154,8 @@ class ClientDisplay
     {
         SetTop(top);
         if (render == null) return;
-        layout = layout || layoutWidth != width;
+        layout = layout || bounds.Width != width;
         render(width, true, layout, pressed, buttons, areas, ref image, data, refresh, ref bounds, ref control);
-        layoutWidth = width;
         foreach (ItemButton button in buttons)
         {
             button.SetDrawn();
@@ -274,7 +271,15 @@ class SquareGrid : Control
         int top = items[0].GetTop();
         foreach (ClientDisplay item in items.ToArray())
         {
-            item.UpdateDisplayGrid(Width, top, false, false);
+            // A row is drawn again only for a new width; its cached image serves otherwise.
+            if (item.GetImage() == null || item.GetBounds().Width != Width)
+            {
+                item.UpdateDisplayGrid(Width, top, false, false);
+            }
+            else
+            {
+                item.SetTop(top);
+            }
             if (item.GetImage() != null)
             {
                 e.Graphics.DrawImage(item.GetImage(), 0, top);
