@@ -1,7 +1,10 @@
 /* device.c - a stand-in for the Windows CE device's native DLLs (coredll.dll,
  * toolhelp.dll) and for the program's taskbar-hook DLL (MMHook.dll), doing the
- * work on this Linux machine: processes, heaps and memory come from /proc,
- * windows are the X server's top-level windows, icons are libgdiplus bitmaps.
+ * work on this Linux machine: processes, heaps and memory come from /proc (memory
+ * that does not fit the device's 32-bit fields is divided by one factor, so that
+ * its shares stay right), windows are the programs' top-level X windows (under a
+ * window manager its client windows, minimized and activated through it), icons
+ * are libgdiplus bitmaps.
  * It never restarts the machine (ExitWindowsEx only says so), and there is no
  * Windows Mobile taskbar here: the MMHook calls are only kept and printed.
  * Mono maps coredll.dll, toolhelp.dll and MMHook.dll to this library (dllmap);
@@ -185,23 +188,23 @@ int GetModuleFileName(void *hModule, char *buf, int n) {
     memcpy(buf, link, k); buf[k] = 0;
     return (int)k;
 }
-static DWORD clamp32(unsigned long long v) { return v > 0xFFFFFFFFULL ? 0xFFFFFFFFu : (DWORD)v; }
-
 static unsigned long long meminfo(const char *buf, const char *key) {
     const char *p = strstr(buf, key);
     return p ? strtoull(p + strlen(key), NULL, 10) * 1024ULL : 0;
 }
 void GlobalMemoryStatus(SMEMORYSTATUS *ms) {
-    char buf[8192]; unsigned long long tot, av, st, sf; DWORD len;
+    char buf[8192]; unsigned long long tot, av, st, sf, f; DWORD len;
     if (!ms) return;
     len = ms->dwLength; memset(ms, 0, sizeof *ms); ms->dwLength = len;
     if (read_file("/proc/meminfo", buf, sizeof buf) <= 0) return;
     tot = meminfo(buf, "MemTotal:"); av = meminfo(buf, "MemAvailable:");
     st = meminfo(buf, "SwapTotal:"); sf = meminfo(buf, "SwapFree:");
     ms->dwMemoryLoad = tot ? (DWORD)((tot - (av < tot ? av : tot)) * 100 / tot) : 0;
-    ms->dwTotalPhys = ms->dwTotalVirtual = clamp32(tot);
-    ms->dwAvailPhys = ms->dwAvailVirtual = clamp32(av);
-    ms->dwTotalPageFile = clamp32(st); ms->dwAvailPageFile = clamp32(sf);
+    /* The fields are 32-bit: past that, all are divided by one factor, so the shares stay right. */
+    f = (tot > st ? tot : st) / 0x100000000ULL + 1;
+    ms->dwTotalPhys = ms->dwTotalVirtual = (DWORD)(tot / f);
+    ms->dwAvailPhys = ms->dwAvailVirtual = (DWORD)(av / f);
+    ms->dwTotalPageFile = (DWORD)(st / f); ms->dwAvailPageFile = (DWORD)(sf / f);
 }
 void *OpenProcess(int access, BOOL inherit, int pid) {
     Slot s = { .kind = PROC, .pid = pid };
@@ -247,10 +250,47 @@ static int xend(void) {
     pthread_mutex_unlock(&lk); return ok;
 }
 
-/* The child of the root that holds w, or 0 if w is gone or is the root. */
+/* Under a window manager (one owns the WM_S<screen> selection), the programs' top-level windows
+ * are its client windows, which carry WM_STATE under its frames; without one, the root's children. */
+static int wm_running(void) {
+    char name[16];
+    snprintf(name, sizeof name, "WM_S%d", DefaultScreen(dpy));
+    return XGetSelectionOwner(dpy, XInternAtom(dpy, name, False)) != None;
+}
+static int has_wm_state(Window w) {
+    Atom type = None; int fmt; unsigned long nit, after; unsigned char *data = NULL;
+    XGetWindowProperty(dpy, w, XInternAtom(dpy, "WM_STATE", False), 0, 2, False, AnyPropertyType,
+                       &type, &fmt, &nit, &after, &data);
+    if (data) XFree(data);
+    return type != None;
+}
+
+/* w if it carries WM_STATE, else the first window below it that does, or 0. */
+static Window client_of(Window w) {
+    Window r, p, *k = NULL, c = 0; unsigned n = 0, i;
+    if (has_wm_state(w)) return w;
+    if (XQueryTree(dpy, w, &r, &p, &k, &n))
+        for (i = 0; i < n && !c; i++) c = client_of(k[i]);
+    if (k) XFree(k);
+    return c;
+}
+
+/* The programs' top-level windows, bottom to top (free with XFree), as the root's children hold them. */
+static Window *toplevels(unsigned *count) {
+    Window r, p, *k = NULL, c; unsigned n = 0, i, m = 0; int wm = wm_running();
+    if (!XQueryTree(dpy, DefaultRootWindow(dpy), &r, &p, &k, &n)) n = 0;
+    for (i = 0; i < n; i++)
+        if ((c = wm ? client_of(k[i]) : k[i])) k[m++] = c;
+    *count = m;
+    return k;
+}
+
+/* The top-level window that holds w (under a window manager the nearest that carries WM_STATE,
+ * else the child of the root), or 0 if w is gone or is the root. */
 static Window toplevel(Window w) {
-    Window root = DefaultRootWindow(dpy), r, p, *kids; unsigned n;
+    Window root = DefaultRootWindow(dpy), r, p, *kids; unsigned n; int wm = wm_running();
     while (w && w != root) {
+        if (wm && has_wm_state(w)) return w;
         if (!XQueryTree(dpy, w, &r, &p, &kids, &n)) return 0;
         if (kids) XFree(kids);
         if (p == root) return w; else w = p;
@@ -305,10 +345,9 @@ static char *title(Window w) {
     return s;
 }
 void *GetWindow(void *hwnd, unsigned cmd) {
-    Window t, res = 0, r, p, *k = NULL; unsigned n = 0, i;
+    Window t, res = 0, *k = NULL; unsigned n = 0, i;
     if (!xbegin()) return NULL;
-    if ((t = toplevel((Window)(uintptr_t)hwnd)) && XQueryTree(dpy, DefaultRootWindow(dpy), &r, &p, &k, &n) && k && n) {
-        /* XQueryTree lists the children bottom to top. */
+    if ((t = toplevel((Window)(uintptr_t)hwnd)) && (k = toplevels(&n)) && n) {
         if (cmd == 0) res = k[n - 1];                       /* GW_HWNDFIRST: topmost */
         else if (cmd == 1) res = k[0];                      /* GW_HWNDLAST: bottom */
         else for (i = 0; i < n; i++)
@@ -334,9 +373,9 @@ BOOL IsWindowVisible(void *hwnd) {
     return xend() && vis;
 }
 void *GetParent(void *hwnd) {
-    Window r, p = 0, *k = NULL; unsigned n;
+    Window w = (Window)(uintptr_t)hwnd, r, p = 0, *k = NULL; unsigned n;
     if (!hwnd || !xbegin()) return NULL;
-    if (!XQueryTree(dpy, (Window)(uintptr_t)hwnd, &r, &p, &k, &n) || p == r) p = 0;
+    if (toplevel(w) == w || !XQueryTree(dpy, w, &r, &p, &k, &n)) p = 0;
     if (k) XFree(k);
     xend(); return (void *)(uintptr_t)p;
 }
@@ -370,12 +409,22 @@ DWORD GetWindowThreadProcessId(void *hwnd, int *pid) {
     if (pid) *pid = (int)p;
     return (DWORD)p;
 }
+/* Under a window manager, minimizing iconifies through it (WM_CHANGE_STATE) and showing asks it
+ * to activate the window (_NET_ACTIVE_WINDOW, as a pager would); without one, unmap and map. */
 BOOL ShowWindow(void *hwnd, int cmd) {
-    XWindowAttributes a; Window t; int was = 0;
+    XWindowAttributes a; Window t; int was = 0, wm;
     if (!hwnd || !xbegin()) return 0;
     if ((t = toplevel((Window)(uintptr_t)hwnd)) && XGetWindowAttributes(dpy, t, &a)) {
-        was = a.map_state == IsViewable;
-        if (cmd == 1 || cmd == 5 || cmd == 9) XMapRaised(dpy, t);    /* SHOWNORMAL, SHOW, RESTORE */
+        was = a.map_state == IsViewable; wm = wm_running();
+        if (cmd == 1 || cmd == 5 || cmd == 9) {                      /* SHOWNORMAL, SHOW, RESTORE */
+            XMapRaised(dpy, t);
+            if (wm) {
+                XEvent e = { .xclient = { .type = ClientMessage, .window = t, .format = 32,
+                    .message_type = XInternAtom(dpy, "_NET_ACTIVE_WINDOW", False), .data.l = { 2, CurrentTime } } };
+                XSendEvent(dpy, DefaultRootWindow(dpy), False, SubstructureRedirectMask | SubstructureNotifyMask, &e);
+            }
+        }
+        else if (cmd == 6 && wm) XIconifyWindow(dpy, t, DefaultScreen(dpy));  /* MINIMIZE */
         else if (cmd == 6 || cmd == 0) XUnmapWindow(dpy, t);         /* MINIMIZE, HIDE */
         XFlush(dpy);
     }

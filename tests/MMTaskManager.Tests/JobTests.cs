@@ -290,22 +290,24 @@ public class JobTests : IDisposable
     [Fact]
     public void XButtonMinimizesActivationReloadsAndLosingFocusMinimizes()
     {
+        // A window manager draws the X button and tells the program when it is activated.
+        Ui.Start("openbox", "");
+        Assert.True(Ui.WaitFor(() => Ui.Output("xprop", "-root _NET_SUPPORTING_WM_CHECK").Contains("window id")));
+        Ui.StartWindow("Other program");
         MainForm form = Ui.OpenMainForm();
-        form.Close();
+        Assert.True(Ui.WaitFor(() => Form.ActiveForm == form));
+        bool deactivated = false;
+        form.Deactivate += delegate { deactivated = true; };
+        Ui.Xdotool(string.Format("search --name \"^MMTaskManager$\" mousemove --window %1 {0} -10 click 1", form.ClientSize.Width - 10));
+        Assert.True(Ui.WaitFor(() => deactivated && !MM.IsWindowVisible(form.Handle)));
         Assert.False(form.IsDisposed);
-        Assert.False(MM.IsWindowVisible(form.Handle));
 
-        MM.ShowWindow(form.Handle, 1);
-        string err = Ui.Stderr(() =>
-        {
-            Ui.Call(form, "OnActivated", EventArgs.Empty);
-            Ui.Call(form, "OnActivated", EventArgs.Empty);
-        });
-        Assert.Contains("MMSetExcludeList", err);
-        Assert.True(MM.IsWindowVisible(form.Handle));
-        Ui.Call(form, "OnDeactivate", EventArgs.Empty);
-        Assert.False(MM.IsWindowVisible(form.Handle));
-        Ui.WaitFor(() => Ui.Rows(form).Count == Ui.Field<List<TaskItem>>(form, "processes").Count + 1);
+        Process later = Ui.StartWindow("Later program");
+        Ui.Xdotool("search --name \"^MMTaskManager$\" windowactivate --sync");
+        Assert.True(Ui.WaitFor(() => MM.IsWindowVisible(form.Handle) && Ui.Row(form, later) != null));
+
+        Ui.Xdotool("search --name \"^Other program$\" mousemove --window %1 20 20 click 1");
+        Assert.True(Ui.WaitFor(() => !MM.IsWindowVisible(form.Handle)));
         form.Dispose();
     }
 

@@ -40,13 +40,16 @@ public class RuleTests : IDisposable
     }
 
     [Fact]
-    public void MemoryTextIsRebuiltOnRefreshAndSetsTheClampedTotal()
+    public void MemoryTextIsRebuiltOnRefreshWithTheAvailableShare()
     {
         MemoryInfo info = new MemoryInfo();
         info.Refresh();
         Assert.Single(Regex.Matches(info.MemoryText.ToString(), "Avail:"));
-        ulong total = ulong.Parse(Regex.Match(File.ReadAllText("/proc/meminfo"), @"MemTotal:\s+(\d+)").Groups[1].Value) * 1024;
-        Assert.Equal((uint)Math.Min(total, uint.MaxValue), Utilities.TotalMemory);
+        string meminfo = File.ReadAllText("/proc/meminfo");
+        double share = double.Parse(Regex.Match(meminfo, @"MemAvailable:\s+(\d+)").Groups[1].Value) / double.Parse(Regex.Match(meminfo, @"MemTotal:\s+(\d+)").Groups[1].Value);
+        double shown = double.Parse(Regex.Match(info.MemoryText.ToString(), @"^Avail:\S+ \((\d+\.\d\d)%\)").Groups[1].Value, CultureInfo.InvariantCulture) / 100;
+        Assert.InRange(shown, share - 0.01, share + 0.01);
+        Assert.NotEqual(0u, Utilities.TotalMemory);
     }
 
     [Fact]

@@ -156,10 +156,22 @@ static class Ui
 
     public static void Xdotool(string args)
     {
-        using (Process process = Process.Start(new ProcessStartInfo("xdotool", args) { UseShellExecute = false, RedirectStandardOutput = true }))
+        Output("xdotool", args);
+    }
+
+    /// <summary>
+    /// Runs a command to its end, and returns what it printed.
+    /// </summary>
+    public static string Output(string file, string args)
+    {
+        using (Process process = Process.Start(new ProcessStartInfo(file, args) { UseShellExecute = false, RedirectStandardOutput = true }))
         {
-            process.StandardOutput.ReadToEnd();
-            if (!process.WaitForExit(10000)) throw new TimeoutException("xdotool " + args);
+            if (!process.WaitForExit(10000))
+            {
+                process.Kill();
+                throw new TimeoutException(file + " " + args);
+            }
+            return process.StandardOutput.ReadToEnd();
         }
     }
 
