@@ -3,7 +3,8 @@
  * work on this Linux machine: processes, heaps and memory come from /proc (memory
  * that does not fit the device's 32-bit fields is divided by one factor, so that
  * its shares stay right), windows are the programs' top-level X windows (under a
- * window manager its client windows, minimized and activated through it), icons
+ * window manager its client windows, minimized and activated through it; as on Windows, a
+ * minimized window stays visible), icons
  * are libgdiplus bitmaps.
  * It never restarts the machine (ExitWindowsEx only says so), and there is no
  * Windows Mobile taskbar here: the MMHook calls are only kept and printed.
@@ -257,13 +258,16 @@ static int wm_running(void) {
     snprintf(name, sizeof name, "WM_S%d", DefaultScreen(dpy));
     return XGetSelectionOwner(dpy, XInternAtom(dpy, name, False)) != None;
 }
-static int has_wm_state(Window w) {
-    Atom type = None; int fmt; unsigned long nit, after; unsigned char *data = NULL;
+/* The WM_STATE of w (NormalState, IconicState, WithdrawnState), or -1 if it carries none. */
+static long wm_state(Window w) {
+    Atom type = None; int fmt; unsigned long nit, after; unsigned char *data = NULL; long st = -1;
     XGetWindowProperty(dpy, w, XInternAtom(dpy, "WM_STATE", False), 0, 2, False, AnyPropertyType,
                        &type, &fmt, &nit, &after, &data);
+    if (type != None) st = data && fmt == 32 && nit > 0 ? (long)*(unsigned long *)data : WithdrawnState;
     if (data) XFree(data);
-    return type != None;
+    return st;
 }
+static int has_wm_state(Window w) { return wm_state(w) >= 0; }
 
 /* w if it carries WM_STATE, else the first window below it that does, or 0. */
 static Window client_of(Window w) {
@@ -366,10 +370,24 @@ BOOL IsWindow(void *hwnd) {
     ok = XGetWindowAttributes(dpy, (Window)(uintptr_t)hwnd, &a) != 0;
     return xend() && ok;
 }
+/* As on Windows, a minimized window stays visible: w is visible when it is viewable or, under a
+ * window manager, when it and the windows up to its top-level are mapped and that is iconic. */
+static int visible(Window w) {
+    XWindowAttributes a; Window t, r, p, *k; unsigned n; int vis;
+    if (!XGetWindowAttributes(dpy, w, &a)) return 0;
+    if (a.map_state == IsViewable) return 1;
+    if (!wm_running() || !(t = toplevel(w)) || wm_state(t) != IconicState) return 0;
+    for (vis = 1; vis && w != t; w = p) {
+        k = NULL;
+        vis = XGetWindowAttributes(dpy, w, &a) && a.map_state != IsUnmapped && XQueryTree(dpy, w, &r, &p, &k, &n);
+        if (k) XFree(k);
+    }
+    return vis;
+}
 BOOL IsWindowVisible(void *hwnd) {
-    XWindowAttributes a; int vis;
+    int vis;
     if (!hwnd || !xbegin()) return 0;
-    vis = XGetWindowAttributes(dpy, (Window)(uintptr_t)hwnd, &a) && a.map_state == IsViewable;
+    vis = visible((Window)(uintptr_t)hwnd);
     return xend() && vis;
 }
 void *GetParent(void *hwnd) {
@@ -415,7 +433,7 @@ BOOL ShowWindow(void *hwnd, int cmd) {
     XWindowAttributes a; Window t; int was = 0, wm;
     if (!hwnd || !xbegin()) return 0;
     if ((t = toplevel((Window)(uintptr_t)hwnd)) && XGetWindowAttributes(dpy, t, &a)) {
-        was = a.map_state == IsViewable; wm = wm_running();
+        was = visible(t); wm = wm_running();
         if (cmd == 1 || cmd == 5 || cmd == 9) {                      /* SHOWNORMAL, SHOW, RESTORE */
             XMapRaised(dpy, t);
             if (wm) {

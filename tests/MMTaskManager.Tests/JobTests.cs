@@ -57,7 +57,7 @@ public class JobTests : IDisposable
         using (Ui.Run(
             () => Application.OpenForms.OfType<MainForm>().Any(),
             Ui.Do(() => shownAfter = watch.ElapsedMilliseconds),
-            () => minimized = !MM.IsWindowVisible(Application.OpenForms.OfType<MainForm>().First().Handle),
+            () => minimized = Ui.Minimized(Application.OpenForms.OfType<MainForm>().First().Handle),
             Ui.Do(() => Ui.Menu(Application.OpenForms.OfType<MainForm>().First(), Language.Strings[7]).PerformClick())))
         {
             main.Invoke(null, new object[] { new[] { "startup" } });
@@ -129,7 +129,7 @@ public class JobTests : IDisposable
         }
         Assert.True(first.WaitForExit(5000) && second.WaitForExit(5000));
         Assert.Equal(2, Ui.Rows(form).Count);
-        Assert.False(MM.IsWindowVisible(form.Handle));
+        Assert.True(Ui.Minimized(form.Handle));
         form.Dispose();
     }
 
@@ -141,12 +141,12 @@ public class JobTests : IDisposable
         ClientDisplay row = Ui.Row(form, target);
         IntPtr window = ((TaskItem)row.GetTag()).App.Handle;
         MM.ShowWindow(window, 6);
-        Assert.False(MM.IsWindowVisible(window));
+        Assert.True(Ui.Minimized(window));
 
         Ui.Tap(Ui.List(form), 10, row.GetTop() + 5);
         Ui.Tap(Ui.List(form), 10, row.GetTop() + 5);
-        Assert.True(MM.IsWindowVisible(window));
-        Assert.False(MM.IsWindowVisible(form.Handle));
+        Assert.False(Ui.Minimized(window));
+        Assert.True(Ui.Minimized(form.Handle));
         form.Dispose();
     }
 
@@ -294,20 +294,24 @@ public class JobTests : IDisposable
         Ui.Start("openbox", "");
         Assert.True(Ui.WaitFor(() => Ui.Output("xprop", "-root _NET_SUPPORTING_WM_CHECK").Contains("window id")));
         Ui.StartWindow("Other program");
+        // As on Windows, a program minimized through the window manager is still listed.
+        Process minimized = Ui.StartWindow("Minimized program");
+        Ui.Xdotool("search --name \"^Minimized program$\" windowminimize --sync");
         MainForm form = Ui.OpenMainForm();
+        Assert.NotNull(Ui.Row(form, minimized));
         Assert.True(Ui.WaitFor(() => Form.ActiveForm == form));
         bool deactivated = false;
         form.Deactivate += delegate { deactivated = true; };
         Ui.Xdotool(string.Format("search --name \"^MMTaskManager$\" mousemove --window %1 {0} -10 click 1", form.ClientSize.Width - 10));
-        Assert.True(Ui.WaitFor(() => deactivated && !MM.IsWindowVisible(form.Handle)));
+        Assert.True(Ui.WaitFor(() => deactivated && Ui.Minimized(form.Handle)));
         Assert.False(form.IsDisposed);
 
         Process later = Ui.StartWindow("Later program");
         Ui.Xdotool("search --name \"^MMTaskManager$\" windowactivate --sync");
-        Assert.True(Ui.WaitFor(() => MM.IsWindowVisible(form.Handle) && Ui.Row(form, later) != null));
+        Assert.True(Ui.WaitFor(() => !Ui.Minimized(form.Handle) && Ui.Row(form, later) != null));
 
         Ui.Xdotool("search --name \"^Other program$\" mousemove --window %1 20 20 click 1");
-        Assert.True(Ui.WaitFor(() => !MM.IsWindowVisible(form.Handle)));
+        Assert.True(Ui.WaitFor(() => Ui.Minimized(form.Handle)));
         form.Dispose();
     }
 

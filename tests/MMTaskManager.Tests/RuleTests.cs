@@ -200,7 +200,7 @@ public class RuleTests : IDisposable
         ClientDisplay row = OwnRow(form);
         Ui.Tap(Ui.List(form), 10, row.GetTop() + 5);
         Ui.Tap(Ui.List(form), 10, row.GetTop() + 5);
-        Assert.True(MM.IsWindowVisible(form.Handle));
+        Assert.False(Ui.Minimized(form.Handle));
     }
 
     [Fact]
@@ -231,7 +231,7 @@ public class RuleTests : IDisposable
             }
         });
         Assert.DoesNotContain("ExitWindowsEx", err);
-        Assert.True(MM.IsWindowVisible(form.Handle));
+        Assert.False(Ui.Minimized(form.Handle));
     }
 
     [Fact]

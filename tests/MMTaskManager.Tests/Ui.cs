@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Runtime.InteropServices;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Windows.Forms;
 using Microsoft.Win32;
@@ -152,6 +153,25 @@ static class Ui
         Process process = Process.Start(new ProcessStartInfo(file, args) { UseShellExecute = false });
         started.Add(process);
         return process;
+    }
+
+    /// <summary>
+    /// Whether the program's window that holds this one is minimized, as the device's stand-in
+    /// minimizes it: iconic (WM_STATE) under a window manager, unmapped on a bare display. A
+    /// minimized window stays visible, as on Windows.
+    /// </summary>
+    public static bool Minimized(IntPtr window)
+    {
+        string id = "0x" + window.ToString("x");
+        while (true)
+        {
+            string state = Output("xprop", "-id " + id + " WM_STATE");
+            if (state.Contains("window state:")) return state.Contains("Iconic");
+            string tree = Output("xwininfo", "-children -id " + id);
+            string parent = Regex.Match(tree, "Parent window id: (0x[0-9a-f]+)").Groups[1].Value;
+            if (parent == Regex.Match(tree, "Root window id: (0x[0-9a-f]+)").Groups[1].Value) return Output("xwininfo", "-id " + id).Contains("IsUnMapped");
+            id = parent;
+        }
     }
 
     public static void Xdotool(string args)
