@@ -167,9 +167,9 @@ static class Ui
         {
             string state = Output("xprop", "-id " + id + " WM_STATE");
             if (state.Contains("window state:")) return state.Contains("Iconic");
-            string tree = Output("xwininfo", "-children -id " + id);
+            string tree = Output("xwininfo", "-children -stats -id " + id);
             string parent = Regex.Match(tree, "Parent window id: (0x[0-9a-f]+)").Groups[1].Value;
-            if (parent == Regex.Match(tree, "Root window id: (0x[0-9a-f]+)").Groups[1].Value) return Output("xwininfo", "-id " + id).Contains("IsUnMapped");
+            if (parent == Regex.Match(tree, "Root window id: (0x[0-9a-f]+)").Groups[1].Value) return tree.Contains("IsUnMapped");
             id = parent;
         }
     }
