@@ -292,7 +292,8 @@ public class JobTests : IDisposable
     {
         // A window manager draws the X button and tells the program when it is activated.
         Ui.Start("openbox", "");
-        Assert.True(Ui.WaitFor(() => Ui.Output("xprop", "-root _NET_SUPPORTING_WM_CHECK").Contains("window id")));
+        // Its first start on a new machine is slow.
+        Assert.True(Ui.WaitFor(() => Ui.Output("xprop", "-root _NET_SUPPORTING_WM_CHECK").Contains("window id"), 60000));
         Ui.StartWindow("Other program");
         // As on Windows, a program minimized through the window manager is still listed.
         Process minimized = Ui.StartWindow("Minimized program");

@@ -139,12 +139,13 @@ static class Ui
     }
 
     /// <summary>
-    /// Starts a windowed program with the given title, and waits until its window is up.
+    /// Starts a windowed program with the given title, and waits until its window is up: up to a
+    /// minute, as a program's first start on a new machine is slow.
     /// </summary>
     public static Process StartWindow(string title)
     {
         Process process = Start("xmessage", "-title \"" + title + "\" \"" + title + "\"");
-        Xdotool("search --sync --onlyvisible --name \"^" + title + "$\"");
+        Output("xdotool", "search --sync --onlyvisible --name \"^" + title + "$\"", 60000);
         return process;
     }
 
@@ -180,13 +181,13 @@ static class Ui
     }
 
     /// <summary>
-    /// Runs a command to its end, and returns what it printed.
+    /// Runs a command to its end, for at most ms milliseconds, and returns what it printed.
     /// </summary>
-    public static string Output(string file, string args)
+    public static string Output(string file, string args, int ms = 10000)
     {
         using (Process process = Process.Start(new ProcessStartInfo(file, args) { UseShellExecute = false, RedirectStandardOutput = true }))
         {
-            if (!process.WaitForExit(10000))
+            if (!process.WaitForExit(ms))
             {
                 process.Kill();
                 throw new TimeoutException(file + " " + args);
