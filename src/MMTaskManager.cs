@@ -332,11 +332,12 @@ public class MainForm : Form
             }
         }
 
-        // Row displays are added on a background thread. This method returns before the rows
-        // appear, and only the header is in place at that point.
+        // Row displays are added on a background thread, from a copy of the list that a later
+        // load cannot change. This method returns before the rows appear, and only the header is
+        // in place at that point.
         var thread = new Thread(BackgroundScreenForeground);
         thread.IsBackground = true;
-        thread.Start();
+        thread.Start(processes.ToArray());
 
         GC.Collect();
     }
@@ -1082,7 +1083,7 @@ public class MainForm : Form
         this.ResumeLayout(false);
     }
 
-    void BackgroundScreenForeground()
+    void BackgroundScreenForeground(object rows)
     {
         // Minimizing on start happens only on the first load of a form that was created with
         // alwaysstart.
@@ -1093,11 +1094,12 @@ public class MainForm : Form
             Invoke(new Action(MinimizeOnStart));
         }
 
-        foreach (TaskItem client in processes)
+        foreach (TaskItem client in (TaskItem[])rows)
         {
             ClientDisplay simpleWindow = new ClientDisplay(client, client);
             simpleWindow.SetDrawFunction(new ClientDisplay.RenderDisplay(OnClientDisplayTextChange));
-            gridObj.AddClient(simpleWindow);
+            // Checked on the UI thread: a row whose load was followed by another is not added.
+            Invoke(new Action(delegate { if (processes.Contains(client)) gridObj.AddClient(simpleWindow); }));
         }
     }
 

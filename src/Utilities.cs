@@ -127,17 +127,17 @@ class Utilities
         }
         else
         {
+            int position = 0;
             foreach (string word in words)
             {
                 string piece = (word);
-                // IndexOf finds the first match, so a repeated word gets its trailing space from
-                // its first position.
-                if (words.IndexOf(word) != words.Count - 1) { piece += " "; }
+                // Every word but the last gets a trailing space.
+                if (position++ != words.Count - 1) { piece += " "; }
                 Size wordSize = graphics.MeasureString(word, font).ToSize();
                 if (wordSize.Width > maxWidth)
                 {
-                    // An over-wide word is broken by characters, with no space added after it.
-                    result = WrapWords(result, word, font, maxWidth, newLine);
+                    // An over-wide word is broken by characters, and keeps its trailing space.
+                    result = WrapWords(result, word, font, maxWidth, newLine) + piece.Substring(word.Length);
                 }
                 else if (graphics.MeasureString((result + piece), font).ToSize().Width > maxWidth)
                 {

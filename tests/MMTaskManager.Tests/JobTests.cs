@@ -91,6 +91,14 @@ public class JobTests : IDisposable
 
         Ui.Menu(form, Language.Strings[9]).PerformClick();
         Assert.True(Ui.WaitFor(() => Ui.Row(form, later) != null));
+
+        // A reload while the rows of the one before are still coming in lists its own rows alone.
+        Ui.Menu(form, Language.Strings[9]).PerformClick();
+        Ui.Menu(form, Language.Strings[9]).PerformClick();
+        List<TaskItem> listed = Ui.Field<List<TaskItem>>(form, "processes");
+        Assert.True(Ui.WaitFor(() => Ui.Rows(form).Count > listed.Count));
+        Ui.Pump(500);
+        Assert.Equal(listed, Ui.Rows(form).Skip(1).Select(r => r.GetTag() as TaskItem));
         form.Dispose();
     }
 

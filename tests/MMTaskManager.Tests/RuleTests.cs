@@ -61,7 +61,7 @@ public class RuleTests : IDisposable
         {
             Assert.Equal("", Utilities.WrapText(null, font, 100));
             Assert.Equal("a\nb", Utilities.WrapText("a\nb", font, 100));
-            foreach (string text in new[] { "one two three four five six seven eight", "abcdefghijklmnopqrstuvwxyz" })
+            foreach (string text in new[] { "one two three four five six seven eight", "abcdefghijklmnopqrstuvwxyz", "abcdefghijklmnopqrstuvwxyz ab" })
             {
                 string wrapped = Utilities.WrapText(text, font, 40);
                 Assert.Equal(text, wrapped.Replace("\n", ""));
