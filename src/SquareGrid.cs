@@ -212,16 +212,8 @@ class SquareGrid : Control
         itemClicked = handler;
     }
 
-    /// <summary>
-    /// May be called from a worker thread: the row is then added on the UI thread.
-    /// </summary>
     public void AddClient(ClientDisplay item)
     {
-        if (InvokeRequired)
-        {
-            Invoke(new Action<ClientDisplay>(AddClient), item);
-            return;
-        }
         items.Add(item);
         Invalidate();
     }
