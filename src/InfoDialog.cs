@@ -35,7 +35,7 @@ class InfoDialog : System.Windows.Forms.Form {
     private string position_fix;
     private string exclude_list;
     private bool close_on_x;
-    private bool run_menu;
+    private bool send_key;
     private bool confirm_close_all;
     private bool tap_launch;
     private bool show_mem;
@@ -110,7 +110,7 @@ class InfoDialog : System.Windows.Forms.Form {
             exclude_list = getExcludeList();
             tb_exclude_list.Text = exclude_list;
             tb_delay.Text = LoadOnBootDelay().ToString();
-            tap_launch = SetHookStartKey();
+            tap_launch = TapLaunch();
             confirm_close_all = ConfirmCloseAll();
             close_on_x = getClickXAction();
             run_boot = LoadOnBoot();
@@ -125,9 +125,9 @@ class InfoDialog : System.Windows.Forms.Form {
                 // The path is wrapped in quotes to match the quoted target string that the
                 // shortcut returns.
                 string exe = string.Format("\"{0}\"", Assembly.GetExecutingAssembly().ManifestModule.FullyQualifiedName);
-                run_menu = exe.Equals(buff.ToString());
+                send_key = exe.Equals(buff.ToString());
             } else {
-                run_menu = false;
+                send_key = false;
             }
 
             BuildSettings();
@@ -150,70 +150,64 @@ class InfoDialog : System.Windows.Forms.Form {
         sc.AddClient(title);
 
         //checkbox
-        CheckSetting status_info = new CheckSetting() ;
-        status_info.StatusText = Language.Strings[32];
-        status_info.Name = Language.Strings[33];
-        status_info.Status = run_boot;
+        CheckSetting boot_info = new CheckSetting() ;
+        boot_info.StatusText = Language.Strings[32];
+        boot_info.Name = Language.Strings[33];
+        boot_info.Status = run_boot;
         // Each CheckSetting instance is passed as both ClientDisplay arguments; Setting_Click reads it back
         // through item.GetTag().
-        CheckSetting status = status_info;
-        ClientDisplay status_setting = new ClientDisplay(status, status);
-        status_setting.SetDrawFunction(DrawCheckSetting);
-        sc.AddClient(status_setting);
-        ClientDisplay exclude_setting = new ClientDisplay(Language.Strings[34], Language.Strings[35]);
-        exclude_setting.SetDrawFunction(DrawTextBoxSetting);
-        sc.AddClient(exclude_setting);
-        CheckSetting status_info1 = new CheckSetting() ;
-        status_info1.StatusText = Language.Strings[19];
-        status_info1.Name = Language.Strings[20];
-        status_info1.Status = tap_launch;
-        CheckSetting status1 = status_info1;
-        ClientDisplay status_setting1 = new ClientDisplay(status1, status1);
-        status_setting1.SetDrawFunction(DrawCheckSetting);
-        sc.AddClient(status_setting1);
-        CheckSetting status_info2 = new CheckSetting() ;
-        status_info2.StatusText = Language.Strings[15];
-        status_info2.Name = Language.Strings[16];
-        status_info2.Status = close_on_x;
-        CheckSetting status2 = status_info2;
-        ClientDisplay status_setting2 = new ClientDisplay(status2, status2);
-        status_setting2.SetDrawFunction(DrawCheckSetting);
-        sc.AddClient(status_setting2);
-        CheckSetting status_info3 = new CheckSetting() ;
-        status_info3.StatusText = Language.Strings[13];
-        status_info3.Name = Language.Strings[14];
-        status_info3.Status = confirm_close_all;
-        CheckSetting status3 = status_info3;
-        ClientDisplay status_setting3 = new ClientDisplay(status3, status3);
-        status_setting3.SetDrawFunction(DrawCheckSetting);
-        sc.AddClient(status_setting3);
-        CheckSetting status_info4 = new CheckSetting() ;
-        status_info4.StatusText = Language.Strings[36];
-        status_info4.Name = Language.Strings[37];
-        status_info4.Status = show_mem;
-        CheckSetting status4 = status_info4;
-        ClientDisplay status_setting4 = new ClientDisplay(status4, status4);
-        status_setting4.SetDrawFunction(DrawCheckSetting);
-        sc.AddClient(status_setting4);
-        CheckSetting status_info5 = new CheckSetting() ;
-        status_info5.StatusText = Language.Strings[17];
-        status_info5.Name = Language.Strings[18];
-        status_info5.Status = run_menu;
-        CheckSetting status5 = status_info5;
-        ClientDisplay status_setting5 = new ClientDisplay(status5, status5);
-        status_setting5.SetDrawFunction(DrawCheckSetting);
-        sc.AddClient(status_setting5);
+        ClientDisplay boot_setting = new ClientDisplay(boot_info, boot_info);
+        boot_setting.SetDrawFunction(DrawCheckSetting);
+        sc.AddClient(boot_setting);
+        ClientDisplay delay_setting = new ClientDisplay(Language.Strings[34], Language.Strings[35]);
+        delay_setting.SetDrawFunction(DrawTextBoxSetting);
+        sc.AddClient(delay_setting);
+        CheckSetting tap_launch_info = new CheckSetting() ;
+        tap_launch_info.StatusText = Language.Strings[19];
+        tap_launch_info.Name = Language.Strings[20];
+        tap_launch_info.Status = tap_launch;
+        ClientDisplay tap_launch_setting = new ClientDisplay(tap_launch_info, tap_launch_info);
+        tap_launch_setting.SetDrawFunction(DrawCheckSetting);
+        sc.AddClient(tap_launch_setting);
+        CheckSetting close_on_x_info = new CheckSetting() ;
+        close_on_x_info.StatusText = Language.Strings[15];
+        close_on_x_info.Name = Language.Strings[16];
+        close_on_x_info.Status = close_on_x;
+        ClientDisplay close_on_x_setting = new ClientDisplay(close_on_x_info, close_on_x_info);
+        close_on_x_setting.SetDrawFunction(DrawCheckSetting);
+        sc.AddClient(close_on_x_setting);
+        CheckSetting confirm_close_all_info = new CheckSetting() ;
+        confirm_close_all_info.StatusText = Language.Strings[13];
+        confirm_close_all_info.Name = Language.Strings[14];
+        confirm_close_all_info.Status = confirm_close_all;
+        ClientDisplay confirm_close_all_setting = new ClientDisplay(confirm_close_all_info, confirm_close_all_info);
+        confirm_close_all_setting.SetDrawFunction(DrawCheckSetting);
+        sc.AddClient(confirm_close_all_setting);
+        CheckSetting show_mem_info = new CheckSetting() ;
+        show_mem_info.StatusText = Language.Strings[36];
+        show_mem_info.Name = Language.Strings[37];
+        show_mem_info.Status = show_mem;
+        ClientDisplay show_mem_setting = new ClientDisplay(show_mem_info, show_mem_info);
+        show_mem_setting.SetDrawFunction(DrawCheckSetting);
+        sc.AddClient(show_mem_setting);
+        CheckSetting send_key_info = new CheckSetting() ;
+        send_key_info.StatusText = Language.Strings[17];
+        send_key_info.Name = Language.Strings[18];
+        send_key_info.Status = send_key;
+        ClientDisplay send_key_setting = new ClientDisplay(send_key_info, send_key_info);
+        send_key_setting.SetDrawFunction(DrawCheckSetting);
+        sc.AddClient(send_key_setting);
 
         //textbox
-        ClientDisplay position_setting = new ClientDisplay(Language.Strings[11], Language.Strings[11]);
+        ClientDisplay exclude_setting = new ClientDisplay(Language.Strings[11], Language.Strings[11]);
+        exclude_setting.SetDrawFunction(DrawTextBoxSetting);
+        sc.AddClient(exclude_setting);
+        ClientDisplay position_setting = new ClientDisplay(Language.Strings[12], Language.Strings[12]);
         position_setting.SetDrawFunction(DrawTextBoxSetting);
         sc.AddClient(position_setting);
-        ClientDisplay exclude_setting1 = new ClientDisplay(Language.Strings[12], Language.Strings[12]);
-        exclude_setting1.SetDrawFunction(DrawTextBoxSetting);
-        sc.AddClient(exclude_setting1);
-        ClientDisplay exclude_setting2 = new ClientDisplay(Language.Strings[21], Language.Strings[21]);
-        exclude_setting2.SetDrawFunction(DrawButtonSetting);
-        sc.AddClient(exclude_setting2);
+        ClientDisplay reset_setting = new ClientDisplay(Language.Strings[21], Language.Strings[21]);
+        reset_setting.SetDrawFunction(DrawButtonSetting);
+        sc.AddClient(reset_setting);
     }
 
     #endregion
@@ -243,7 +237,7 @@ class InfoDialog : System.Windows.Forms.Form {
                 if (status_info.StatusText == Language.Strings[15]) {//close on x
                     close_on_x = status_info.Status;
                 } else if (status_info.StatusText == Language.Strings[17]) {//send key shortcut
-                    run_menu = status_info.Status;
+                    send_key = status_info.Status;
                 } else if (status_info.StatusText == Language.Strings[19]) {//tap launch
                     tap_launch = status_info.Status;
                 } else if (status_info.StatusText == Language.Strings[13]) {//confirm close all
@@ -347,11 +341,11 @@ class InfoDialog : System.Windows.Forms.Form {
             // The lists are lowercased and given a trailing ';' so every entry, the last one
             // included, ends the same way. For example, "a.exe;b.exe" becomes "a.exe;b.exe;".
             // Empty input stays empty.
-            string fix_list = this.tb_exclude_list.Text.Trim().ToLower();
+            string excluded_list = this.tb_exclude_list.Text.Trim().ToLower();
 		    string position_list = this.tb_position_fix.Text.Trim().ToLower();
 
-            if (!string.IsNullOrEmpty(fix_list) && fix_list[fix_list.Length - 1] != ';') {
-                fix_list += ";";
+            if (!string.IsNullOrEmpty(excluded_list) && excluded_list[excluded_list.Length - 1] != ';') {
+                excluded_list += ";";
             }
             if (!string.IsNullOrEmpty(position_list) && position_list[position_list.Length - 1] != ';') {
                 position_list += ";";
@@ -359,7 +353,7 @@ class InfoDialog : System.Windows.Forms.Form {
 
             // The registry is written before the shortcuts and the native calls, so an exception
             // further on still leaves these values saved.
-            Microsoft.Win32.Registry.SetValue(@"HKEY_CURRENT_USER\Software\MMTaskManager", "ExcludeList", fix_list);
+            Microsoft.Win32.Registry.SetValue(@"HKEY_CURRENT_USER\Software\MMTaskManager", "ExcludeList", excluded_list);
             Microsoft.Win32.Registry.SetValue(@"HKEY_CURRENT_USER\Software\MMTaskManager", "PositionFix", position_list);
             Microsoft.Win32.Registry.SetValue(@"HKEY_CURRENT_USER\Software\MMTaskManager", "TapLaunch", tap_launch ? 1 : 0, RegistryValueKind.DWord);
             Microsoft.Win32.Registry.SetValue(@"HKEY_CURRENT_USER\Software\MMTaskManager", "ConfirmCloseAll", confirm_close_all ? 1 : 0, RegistryValueKind.DWord);
@@ -389,7 +383,7 @@ class InfoDialog : System.Windows.Forms.Form {
             
             // When the send-key option is off, Long_Send.lnk is removed only if it points at this
             // executable, so a shortcut owned by another program is left alone.
-            if (run_menu) {
+            if (send_key) {
                 StringBuilder src_lnk = new StringBuilder(@"\Windows\Long_Send.lnk");
                 StringBuilder src_exe = new StringBuilder(exe);
                 if (File.Exists(src_lnk.ToString())) {
@@ -407,7 +401,7 @@ class InfoDialog : System.Windows.Forms.Form {
 
             // Pushes the new lists and flags to the native hook so they take effect without a
             // restart.
-            MM.MMSetExcludeList(fix_list);
+            MM.MMSetExcludeList(excluded_list);
             MM.MMSetPositionFixList(position_list);
             MM.MMStartTaskbarHook(tap_launch);
             MM.MMSetCloseOnX(close_on_x);
@@ -536,7 +530,7 @@ class InfoDialog : System.Windows.Forms.Form {
                 g.Clear(Color.FromArgb(100,100,100));
                 ImageHelper.FillGradient(g, new Rectangle(0, 0, bounds.Width, bounds.Height / 2), Color.FromArgb(175,175,175), Color.FromArgb(100,100,100), GradientDirection.Vertical);
 
-                g.DrawString(txt, f, sbText, (float)((bounds.Width - szTxt.Width) / 2), (float)((bounds.Height - szTxt.Height) / 2));
+                g.DrawString(txt, f, sbText, (bounds.Width - szTxt.Width) / 2, (bounds.Height - szTxt.Height) / 2);
             }
         } catch {
 
@@ -772,7 +766,7 @@ class InfoDialog : System.Windows.Forms.Form {
         return result;
     }
 
-    public static bool SetHookStartKey() {
+    public static bool TapLaunch() {
         bool result = true;
         try {
             result = ((int)Registry.GetValue(@"HKEY_CURRENT_USER\Software\MMTaskManager", "TapLaunch", 1) == 0 ? false : true);

@@ -259,7 +259,7 @@ public class MainForm : Form
 
         // Native setup needs the form handle, so it runs after the controls exist.
         MM.MMInitialize(Handle);
-        MM.MMStartTaskbarHook(InfoDialog.SetHookStartKey());
+        MM.MMStartTaskbarHook(InfoDialog.TapLaunch());
         MM.MMSetCloseOnX(InfoDialog.getClickXAction());
     }
 

@@ -96,7 +96,7 @@ public class RuleTests : IDisposable
     [Fact]
     public void SettingReadersFallBackToDefaultsWhenMissingOrUnreadable()
     {
-        Assert.True(InfoDialog.LoadOnBoot() && InfoDialog.ShowDetails() && InfoDialog.ConfirmCloseAll() && InfoDialog.SetHookStartKey() && InfoDialog.getClickXAction());
+        Assert.True(InfoDialog.LoadOnBoot() && InfoDialog.ShowDetails() && InfoDialog.ConfirmCloseAll() && InfoDialog.TapLaunch() && InfoDialog.getClickXAction());
         Assert.Equal(15, InfoDialog.LoadOnBootDelay());
         Assert.Equal(Utilities.DefaultExcludeList, InfoDialog.getExcludeList());
         Assert.Equal("", InfoDialog.getListFixPosition());
