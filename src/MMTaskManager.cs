@@ -23,7 +23,7 @@ class MyProcess
     private const uint TH32CS_SNAPNOHEAPS = 0x40000000;
 
     private IntPtr pID;
-    private string minPath;
+    private string modulePath;
 
     private void SetpID(IntPtr value)
     {
@@ -35,20 +35,20 @@ class MyProcess
         return pID;
     }
 
-    private void SetminPath(string value)
+    private void SetModulePath(string value)
     {
-        minPath = value;
+        modulePath = value;
     }
 
-    public string GetminPath()
+    public string GetModulePath()
     {
-        return minPath;
+        return modulePath;
     }
 
     public MyProcess()
     {
         SetpID(IntPtr.Zero);
-        SetminPath(string.Empty);
+        SetModulePath(string.Empty);
     }
 
     /// <summary>
@@ -61,12 +61,12 @@ class MyProcess
         // 260 characters is the Windows MAX_PATH limit for the module path.
         StringBuilder _fileName = new StringBuilder(260);
         MM.GetModuleFileName(GetpID(), _fileName, _fileName.Capacity);
-        SetminPath(_fileName.ToString());
+        SetModulePath(_fileName.ToString());
     }
 
     public override string ToString()
     {
-        return GetminPath();
+        return GetModulePath();
     }
 
     public static List<MyProcess> GetRunningProcesses()
@@ -78,13 +78,8 @@ class MyProcess
         IntPtr hSnap = MM.CreateToolhelp32Snapshot(TH32CS_SNAPPROCESS | TH32CS_SNAPNOHEAPS, 0u);
         // A return of -1 (INVALID_HANDLE_VALUE) means no snapshot was made, so no handle exists
         // that would need closing.
-        if (hSnap.ToInt32() ==
-          -1
-          )
-            throw new
-          Win32Exception(Marshal.GetLastWin32Error(),
-              "CreateToolhelp32Snapshot error.")
-          ;
+        if (hSnap.ToInt32() == -1)
+            throw new Win32Exception(Marshal.GetLastWin32Error(), "CreateToolhelp32Snapshot error.");
 
         // The finally block closes the snapshot even when building a MyProcess throws partway
         // through.
@@ -102,9 +97,7 @@ class MyProcess
             //Our Win32API will return an integer value
             //Must be 1 (TRUE) while there are more processes
             int CeNextExists = MM.Process32First(hSnap, ref Pe32);
-            while (CeNextExists ==
-            1
-            )
+            while (CeNextExists == 1)
             {
                 // The process id is wrapped in an IntPtr, and the constructor passes it to
                 // GetModuleFileName to fill in the path.
@@ -189,30 +182,30 @@ public class MainForm : Form
 
     private SquareGrid gridObj;
     private List<TaskItem> processes;
-    private ClientDisplay clientDisplay;
-    private MemoryInfo gridCalc;
+    private ClientDisplay headerDisplay;
+    private MemoryInfo memoryInfo;
     private Size size;
     private InputPanel inputPanel1;
     private bool showAllProcesses;
     private bool firstOpen;
     private bool userActive;
-    private bool forcerefresh;
+    private bool skipRefresh;
     private bool alwaysstart;
     private Bitmap m_bgImg;
     private Bitmap m_normalImg;
     private Bitmap m_pressedImg;
-    private Bitmap m_cImg;
+    private Bitmap m_closeImg;
 
     private System.ComponentModel.IContainer components;
     private MainMenu mainMenu1;
     private MenuItem mAction;
-    private MenuItem mkiemtrafilevirus;
-    private MenuItem mAbout;
+    private MenuItem mExit;
+    private MenuItem mSettings;
+    private MenuItem mShowAll;
     private MenuItem mRefresh;
-    private MenuItem mHelp;
-    private MenuItem poweroffMnu;
+    private MenuItem mSeparator;
     private MenuItem restartsDeviceMnu;
-    private MenuItem kt1;
+    private MenuItem mCloseAll;
 
     public MainForm() : this(false)
     {
@@ -220,7 +213,7 @@ public class MainForm : Form
 
     public MainForm(bool _alwaysstart)
     {
-        this.forcerefresh = true;
+        this.skipRefresh = true;
         this.firstOpen = true;
         this.showAllProcesses = false;
         this.alwaysstart = _alwaysstart;
@@ -243,19 +236,14 @@ public class MainForm : Form
 
         LoadPanelBitmap("process_bg_normal.png", ref m_normalImg);
         LoadPanelBitmap("process_bg_pressed.png", ref m_pressedImg);
-        LoadPanelBitmap("process_close_bt.png", ref m_cImg);
+        LoadPanelBitmap("process_close_bt.png", ref m_closeImg);
         LoadPanelBitmap("title_bg.png", ref m_bgImg);
 
-        Load += new
-          EventHandler(MainForm_Load);
-        Resize += new
-          EventHandler(MainForm_Resize);
-        Activated += new
-          EventHandler(MainForm_Activated);
-        Deactivate += new
-          EventHandler(MainForm_Deactivate);
-        Closing += new
-          CancelEventHandler(MainForm_Closing);
+        Load += new EventHandler(MainForm_Load);
+        Resize += new EventHandler(MainForm_Resize);
+        Activated += new EventHandler(MainForm_Activated);
+        Deactivate += new EventHandler(MainForm_Deactivate);
+        Closing += new CancelEventHandler(MainForm_Closing);
 
         // Native setup needs the form handle, so it runs after the controls exist.
         MM.MMInitialize(Handle);
@@ -270,19 +258,19 @@ public class MainForm : Form
 
         // The header display is created once. Later reloads reuse it and only reset it to show all
         // items.
-        if (gridCalc == null)
+        if (memoryInfo == null)
         {
-            gridCalc = new MemoryInfo();
-            clientDisplay = new ClientDisplay(gridCalc, gridCalc);
-            clientDisplay.SetDrawFunction(new ClientDisplay.RenderDisplay(OnHeaderDisplayTextChange));
+            memoryInfo = new MemoryInfo();
+            headerDisplay = new ClientDisplay(memoryInfo, memoryInfo);
+            headerDisplay.SetDrawFunction(new ClientDisplay.RenderDisplay(DrawHeader));
         }
         else
         {
-            gridCalc.Refresh();
+            memoryInfo.Refresh();
         }
 
         // The header is added first, so it always sits at index 0 of the grid items.
-        gridObj.AddClient(clientDisplay);
+        gridObj.AddClient(headerDisplay);
 
         bool isShowDetail = InfoDialog.ShowDetails();
         string listExclude = InfoDialog.getExcludeList();
@@ -301,7 +289,7 @@ public class MainForm : Form
 
             // A process is matched to its window by process id. Windows whose title contains
             // "popup", in any case, are skipped so the main window is picked.
-            client.App = windows.Find(w => ((IntPtr)dp.GetpID()).ToInt32() == w.ProcessId && !w.Title.ToLower().Contains("popup"));
+            client.App = windows.Find(w => dp.GetpID().ToInt32() == w.ProcessId && !w.Title.ToLower().Contains("popup"));
 
             // By default, processes without a titled window are hidden.
             if (showAllProcesses == false && (client.App == null || string.IsNullOrEmpty(client.App.Title)))
@@ -316,16 +304,16 @@ public class MainForm : Form
             }
 
             // Processes with no resolved path are dropped even in show-all mode.
-            if (dp.GetminPath().Length > 0)
+            if (dp.GetModulePath().Length > 0)
             {
-                FileInfo fileInfo = new FileInfo(dp.GetminPath());
+                FileInfo fileInfo = new FileInfo(dp.GetModulePath());
                 // The exclude list is a semicolon-separated string of lowercase file names, and
                 // matching is by substring.
                 client.Excluded = listExclude.Contains(fileInfo.Name.ToLower());
 
                 if (!client.Excluded)
                 {
-                    if (isShowDetail) client.App.MemoryUsage = MyProcess.GetProcessMemoryUsage((uint)((IntPtr)dp.GetpID()).ToInt32(), Utilities.TotalMemory);
+                    if (isShowDetail) client.App.MemoryUsage = MyProcess.GetProcessMemoryUsage((uint)dp.GetpID().ToInt32(), Utilities.TotalMemory);
 
                     processes.Add(client);
                 }
@@ -335,7 +323,7 @@ public class MainForm : Form
         // Row displays are added on a background thread, from a copy of the list that a later
         // load cannot change. This method returns before the rows appear, and only the header is
         // in place at that point.
-        var thread = new Thread(BackgroundScreenForeground);
+        var thread = new Thread(AddRows);
         thread.IsBackground = true;
         thread.Start(processes.ToArray());
 
@@ -380,10 +368,10 @@ public class MainForm : Form
     private void mAction_Popup(object sender, EventArgs e)
     {
         // The close-all entry is disabled while all processes are shown.
-        kt1.Enabled = !showAllProcesses;
+        mCloseAll.Enabled = !showAllProcesses;
     }
 
-    private void mUserTip_Click(object sender, System.EventArgs e)
+    private void mShowAll_Click(object sender, System.EventArgs e)
     {
         MenuItem checkMenu = (MenuItem)sender;
         checkMenu.Checked = !checkMenu.Checked;
@@ -392,12 +380,12 @@ public class MainForm : Form
         this.MainForm_Load(null, null);
     }
 
-    private void kt1_Click(object sender, EventArgs e)
+    private void mCloseAll_Click(object sender, EventArgs e)
     {
         var allChildWindows = gridObj.GetAllItems();
         // Index 0 is the header, so a count of 1 means there are no program rows to close.
         if (allChildWindows.Count <= 1) return;
-        forcerefresh = userActive = true;
+        skipRefresh = userActive = true;
         DialogResult dlr = !InfoDialog.ConfirmCloseAll() ? DialogResult.Yes : MessageBox.Show(Language.Strings[5] + "?", Language.Strings[4], MessageBoxButtons.YesNo, MessageBoxIcon.Information, MessageBoxDefaultButton.Button2);
         if (DialogResult.No == dlr) return;
         // Starts at 1 to skip the header. Rows are removed as they are killed, so the index only
@@ -419,14 +407,14 @@ public class MainForm : Form
         MM.ShowWindow(Handle, SW_MINIMIZE);
     }
 
-    private void mHelp_Click(object sender, EventArgs e)
+    private void mRefresh_Click(object sender, EventArgs e)
     {
         MainForm_Load(null, null);
     }
 
     private void restartsDeviceMnu_Click(object sender, EventArgs e)
     {
-        forcerefresh = userActive = true;
+        skipRefresh = userActive = true;
         DialogResult result = MessageBox.Show(Language.Strings[31], Language.Strings[30], MessageBoxButtons.YesNo, MessageBoxIcon.Information, MessageBoxDefaultButton.Button2);
         if (result == DialogResult.Yes)
         {
@@ -434,9 +422,9 @@ public class MainForm : Form
         }
     }
 
-    private void AboutMenu_Click(object sender, System.EventArgs e)
+    private void mSettings_Click(object sender, System.EventArgs e)
     {
-        forcerefresh = userActive = true;
+        skipRefresh = userActive = true;
         InfoDialog infoDialog = new InfoDialog(this);
         infoDialog.ShowDialog();
         infoDialog.Dispose();
@@ -445,16 +433,16 @@ public class MainForm : Form
     private void gridObj_ItemClicked(ClientDisplay item)
     {
         // Without a process path, there is no file name to exclude or pin, so no menu is shown.
-        if (item.GetTag() == null || !(item.GetTag() is TaskItem) || ((TaskItem)item.GetTag()).Process == null || ((TaskItem)item.GetTag()).Process.GetminPath().Trim().Length == 0)
+        if (item.GetTag() == null || !(item.GetTag() is TaskItem) || ((TaskItem)item.GetTag()).Process == null || ((TaskItem)item.GetTag()).Process.GetModulePath().Trim().Length == 0)
             return;
 
         ContextMenu contextMenu = new ContextMenu();
-        TaskItem myProcess = (TaskItem)item.GetTag();
-        FileInfo fileInfoProcess = new FileInfo(myProcess.Process.GetminPath());
+        TaskItem client = (TaskItem)item.GetTag();
+        FileInfo fileInfoProcess = new FileInfo(client.Process.GetModulePath());
 
         // hide this program from the list
         MenuItem excludeItem = new MenuItem();
-        excludeItem.Text = string.Format("{0} {1}", Language.Strings[25], myProcess.App.Title != string.Empty ? myProcess.App.Title : fileInfoProcess.Name);
+        excludeItem.Text = string.Format("{0} {1}", Language.Strings[25], client.App.Title != string.Empty ? client.App.Title : fileInfoProcess.Name);
         excludeItem.Click += delegate(object sender, EventArgs e)
         {
             try
@@ -464,12 +452,12 @@ public class MainForm : Form
                 string excludeList = string.Format("{0}{1};", InfoDialog.getExcludeList(), fileInfoProcess.Name.ToLower());
                 Registry.SetValue("HKEY_CURRENT_USER\\Software\\MMTaskManager", "ExcludeList", excludeList);
                 MM.MMSetExcludeList(excludeList);
-                processes.Remove(myProcess);
+                processes.Remove(client);
                 gridObj.RemoveItem(item);
             }
             catch (Exception excludeError)
             {
-                forcerefresh = userActive = true;
+                skipRefresh = userActive = true;
                 MessageBox.Show(excludeError.Message + ". " + Language.Strings[26], Language.Strings[24], MessageBoxButtons.OK, MessageBoxIcon.Information, MessageBoxDefaultButton.Button1);
             }
         };
@@ -478,7 +466,7 @@ public class MainForm : Form
         try
         {
             // Only windows with a title offer pinning.
-            if (myProcess.App.Title != string.Empty)
+            if (client.App.Title != string.Empty)
             {
                 // pin the window position of this program
                 string positionFixProcesses = InfoDialog.getListFixPosition();
@@ -486,7 +474,7 @@ public class MainForm : Form
                 // handler toggles based on that captured value.
                 bool hasPositionFix = positionFixProcesses.Contains(fileInfoProcess.Name.ToLower());
                 MenuItem positionFix = new MenuItem();
-                positionFix.Text = string.Format("{0} {1}", Language.Strings[27], myProcess.App.Title);
+                positionFix.Text = string.Format("{0} {1}", Language.Strings[27], client.App.Title);
                 positionFix.Checked = hasPositionFix;
                 positionFix.Click += delegate(object sender, EventArgs e)
                 {
@@ -509,7 +497,7 @@ public class MainForm : Form
         }
         catch (Exception ex)
         {
-            forcerefresh = userActive = true;
+            skipRefresh = userActive = true;
             MessageBox.Show(ex.Message + ". " + Language.Strings[26], Language.Strings[24], MessageBoxButtons.OK, MessageBoxIcon.Information, MessageBoxDefaultButton.Button1);
         }
 
@@ -538,7 +526,7 @@ public class MainForm : Form
         }
         catch (Exception e)
         {
-            forcerefresh = userActive = true;
+            skipRefresh = userActive = true;
             MessageBox.Show(e.Message, Language.Strings[24], MessageBoxButtons.OK, MessageBoxIcon.Information, MessageBoxDefaultButton.Button1);
         }
         finally
@@ -565,13 +553,13 @@ public class MainForm : Form
             {
                 client.Close();
                 gridObj.RemoveItem(item);
-                gridCalc.Refresh();
-                clientDisplay.UpdateDisplayGrid(clientDisplay.GetBounds().Width, clientDisplay.GetTop(), true, true);
+                memoryInfo.Refresh();
+                headerDisplay.UpdateDisplayGrid(headerDisplay.GetBounds().Width, headerDisplay.GetTop(), true, true);
             }
         }
         catch (Exception e)
         {
-            forcerefresh = userActive = true;
+            skipRefresh = userActive = true;
             MessageBox.Show(e.Message, Language.Strings[24], MessageBoxButtons.OK, MessageBoxIcon.Information, MessageBoxDefaultButton.Button1);
         }
         finally
@@ -604,8 +592,7 @@ public class MainForm : Form
     {
         // Cancels the close, so the X button only minimizes. The real exit goes through
         // mApp_Close.
-        e.Cancel
-          = true;
+        e.Cancel = true;
         MM.ShowWindow(Handle, SW_MINIMIZE);
     }
 
@@ -616,15 +603,15 @@ public class MainForm : Form
             inputPanel1.Enabled = false;
         }
 
-        // forcerefresh lets exactly one activation pass without a reload. Code that opens a dialog
+        // skipRefresh lets exactly one activation pass without a reload. Code that opens a dialog
         // sets it, so returning from that dialog does not rebuild the list. Any other activation
         // reloads everything.
-        if (forcerefresh == false)
+        if (skipRefresh == false)
         {
             MainForm_Load(null, null);
             return;
         }
-        forcerefresh = false;
+        skipRefresh = false;
     }
 
     private void MainForm_Deactivate(object sender, EventArgs e)
@@ -644,8 +631,8 @@ public class MainForm : Form
         userActive = false;
     }
 
-    private void OnClientDisplayTextChange(
-              int width, bool windowSelected, bool layoutChanged, bool pressed, List<ItemButton> itemButtons, List<Rectangle> itemPositions, 
+    private void DrawClient(
+              int width, bool draw, bool layoutChanged, bool pressed, List<ItemButton> itemButtons, List<Rectangle> itemPositions, 
               ref Bitmap returnImage, object data, bool dataChanged, ref Rectangle activeRectangle, ref Control control)
     {
         Bitmap dummyBitmap = null;
@@ -653,10 +640,10 @@ public class MainForm : Form
         Font font = null, font2 = null;
         int pad = SquareGrid.DISPLAY_PADDING;
         TaskItem client = null;
-        SolidBrush brash = null, brash2 = null;
+        SolidBrush brush = null, brush2 = null;
         try
         {
-            if (windowSelected || layoutChanged)
+            if (draw || layoutChanged)
             {
                 //create a dummy bitmap object for the sake of accessing measurestring
                 dummyBitmap = new Bitmap(1, 1);
@@ -679,7 +666,7 @@ public class MainForm : Form
 
                 int itemHeight = heightIcon + (isDetail ? pad * 4 : pad * 6);
 
-                FileInfo fileInfo = new FileInfo(client.Process.GetminPath());
+                FileInfo fileInfo = new FileInfo(client.Process.GetModulePath());
                 string title = string.IsNullOrEmpty(client.App.Title) ? fileInfo.Name : client.App.Title;
                 string textTitle = string.Empty;
                 if (isDetail)
@@ -729,11 +716,11 @@ public class MainForm : Form
                     activeRectangle = new Rectangle(activeRectangle.X, activeRectangle.Y, width, itemHeight);
                 }
 
-                if (windowSelected)
+                if (draw)
                 {
                     //set the colours for the boxes and the text
-                    brash = new SolidBrush(Color.Gray);
-                    brash2 = new SolidBrush(Color.Black);
+                    brush = new SolidBrush(Color.Gray);
+                    brush2 = new SolidBrush(Color.Black);
 
                     // A null button means no close button was defined for this row.
                     ItemButton button = itemButtons.Count > 0 ? itemButtons[0] : null;
@@ -763,17 +750,17 @@ public class MainForm : Form
                         Bitmap _bgCell = pressed ? m_pressedImg : m_normalImg;
                         gfx.DrawImage(_bgCell, new Rectangle(0, 0, activeRectangle.Width, activeRectangle.Height), new Rectangle(0, 0, _bgCell.Width, _bgCell.Height), GraphicsUnit.Pixel);
 
-                        gfx.DrawString(title, font, brash2, itemPositions[1]);
+                        gfx.DrawString(title, font, brush2, itemPositions[1]);
                         if (isDetail)
                         {
-                            gfx.DrawString(textTitle, font2, brash, itemPositions[2]);
+                            gfx.DrawString(textTitle, font2, brush, itemPositions[2]);
                         }
 
                         if (button != null)
                         {
                             // The icon handle is destroyed after drawing, because a new one is
                             // loaded on every redraw.
-                            System.IntPtr _hIcon = App.GetAppIcon(client.Process.GetminPath(), isDetail);
+                            System.IntPtr _hIcon = App.GetAppIcon(client.Process.GetModulePath(), isDetail);
                             Icon iconApp = Icon.FromHandle(_hIcon);
                             gfx.DrawIcon(iconApp, itemPositions[0].X, itemPositions[0].Y);
                             iconApp.Dispose();
@@ -787,7 +774,7 @@ public class MainForm : Form
                                 // which gives a pushed-in look.
                                 desCross = new Rectangle(desCross.X + pad, desCross.Y + pad, desCross.Width - pad * 2, desCross.Height - pad * 2);
                             }
-                            ImageHelper.DrawTransparent(gfx, m_cImg, desCross);
+                            ImageHelper.DrawTransparent(gfx, m_closeImg, desCross);
                         }
                     }
                 }
@@ -828,20 +815,20 @@ public class MainForm : Form
                 font2.Dispose();
             }
 
-            if (brash != null)
+            if (brush != null)
             {
-                brash.Dispose();
+                brush.Dispose();
             }
 
-            if (brash2 != null)
+            if (brush2 != null)
             {
-                brash2.Dispose();
+                brush2.Dispose();
             }
         }
     }
 
-    private void OnHeaderDisplayTextChange(
-              int width, bool windowSelected, bool layoutChanged, bool pressed, List<ItemButton> itemButtons, List<Rectangle> itemPositions,
+    private void DrawHeader(
+              int width, bool draw, bool layoutChanged, bool pressed, List<ItemButton> itemButtons, List<Rectangle> itemPositions,
               ref Bitmap returnImage, object data, bool dataChanged, ref Rectangle activeRectangle, ref Control control)
     {
         Bitmap dummyBitmap = null;
@@ -850,10 +837,10 @@ public class MainForm : Form
         Font font2 = null;
         int pad = SquareGrid.DISPLAY_PADDING;
         MemoryInfo summary = null;
-        SolidBrush brash = null;
+        SolidBrush brush = null;
         try
         {
-            if (windowSelected || layoutChanged)
+            if (draw || layoutChanged)
             {
                 //create a dummy bitmap object for the sake of accessing measurestring
                 dummyBitmap = new Bitmap(1, 1);
@@ -889,10 +876,10 @@ public class MainForm : Form
                     activeRectangle = new Rectangle(activeRectangle.X, activeRectangle.Y, width, titleRect.Height + detailRects.Height + pad * 2);
                 }
 
-                if (windowSelected)
+                if (draw)
                 {
                     //set the colours for the boxes and the text
-                    brash = new SolidBrush(Color.White);
+                    brush = new SolidBrush(Color.White);
 
                     // create the bitmap image (instead of a bitmap this time we assign the bitmap to the return image)
                     bool initImage = false;
@@ -917,10 +904,10 @@ public class MainForm : Form
                         gfx.DrawImage(m_bgImg, new Rectangle(0, 0, activeRectangle.Width, activeRectangle.Height), new Rectangle(0, 0, m_bgImg.Width, m_bgImg.Height), GraphicsUnit.Pixel);
 
                         //draw the title text
-                        gfx.DrawString(summary.Title, font, brash, itemPositions[0]);
+                        gfx.DrawString(summary.Title, font, brush, itemPositions[0]);
 
                         //draw the fixed text box
-                        gfx.DrawString(summary.MemoryText.ToString(), font2, brash, itemPositions[1]);
+                        gfx.DrawString(summary.MemoryText.ToString(), font2, brush, itemPositions[1]);
                     }
                 }
             }
@@ -958,9 +945,9 @@ public class MainForm : Form
                 font2.Dispose();
             }
 
-            if (brash != null)
+            if (brush != null)
             {
-                brash.Dispose();
+                brush.Dispose();
             }
         }
     }
@@ -1007,9 +994,9 @@ public class MainForm : Form
                 processes.Clear();
             }
 
-            if (this.m_cImg != null)
+            if (this.m_closeImg != null)
             {
-                m_cImg.Dispose();
+                m_closeImg.Dispose();
             }
 
             if (this.m_normalImg != null)
@@ -1035,44 +1022,44 @@ public class MainForm : Form
     {
         this.mainMenu1 = new System.Windows.Forms.MainMenu();
         this.mAction = new System.Windows.Forms.MenuItem();
-        this.mRefresh = new System.Windows.Forms.MenuItem();
-        this.poweroffMnu = new System.Windows.Forms.MenuItem();
+        this.mShowAll = new System.Windows.Forms.MenuItem();
+        this.mSeparator = new System.Windows.Forms.MenuItem();
         this.restartsDeviceMnu = new System.Windows.Forms.MenuItem();
-        this.mAbout = new System.Windows.Forms.MenuItem();
-        this.mkiemtrafilevirus = new System.Windows.Forms.MenuItem();
-        this.mHelp = new System.Windows.Forms.MenuItem();
-        this.kt1 = new System.Windows.Forms.MenuItem();
+        this.mSettings = new System.Windows.Forms.MenuItem();
+        this.mExit = new System.Windows.Forms.MenuItem();
+        this.mRefresh = new System.Windows.Forms.MenuItem();
+        this.mCloseAll = new System.Windows.Forms.MenuItem();
         this.SuspendLayout();
 
         this.mainMenu1.MenuItems.Add(this.mAction);
-        this.mainMenu1.MenuItems.Add(this.mHelp);
-        this.mAction.MenuItems.Add(this.mRefresh);
-        this.mAction.MenuItems.Add(this.kt1);
-        this.mAction.MenuItems.Add(this.poweroffMnu);
+        this.mainMenu1.MenuItems.Add(this.mRefresh);
+        this.mAction.MenuItems.Add(this.mShowAll);
+        this.mAction.MenuItems.Add(this.mCloseAll);
+        this.mAction.MenuItems.Add(this.mSeparator);
         this.mAction.MenuItems.Add(this.restartsDeviceMnu);
-        this.mAction.MenuItems.Add(this.mAbout);
+        this.mAction.MenuItems.Add(this.mSettings);
         this.mAction.MenuItems.Add(new MenuItem() { Text = "-" });
-        this.mAction.MenuItems.Add(this.mkiemtrafilevirus);
+        this.mAction.MenuItems.Add(this.mExit);
 
         this.mAction.Text = Language.Strings[6];
         this.mAction.Popup += new System.EventHandler(this.mAction_Popup);
 
-        this.mRefresh.Text = Language.Strings[8];
-        this.mRefresh.Click += new System.EventHandler(this.mUserTip_Click);
+        this.mShowAll.Text = Language.Strings[8];
+        this.mShowAll.Click += new System.EventHandler(this.mShowAll_Click);
 
-        this.kt1.Text = Language.Strings[2];
-        this.kt1.Click += new System.EventHandler(this.kt1_Click);
+        this.mCloseAll.Text = Language.Strings[2];
+        this.mCloseAll.Click += new System.EventHandler(this.mCloseAll_Click);
 
-        this.poweroffMnu.Text = "-";
+        this.mSeparator.Text = "-";
         this.restartsDeviceMnu.Text = Language.Strings[30];
         this.restartsDeviceMnu.Click += new System.EventHandler(this.restartsDeviceMnu_Click);
 
-        this.mAbout.Text = Language.Strings[10];
-        this.mAbout.Click += new System.EventHandler(this.AboutMenu_Click);
-        this.mkiemtrafilevirus.Text = Language.Strings[7];
-        this.mkiemtrafilevirus.Click += new System.EventHandler(this.mApp_Close);
-        this.mHelp.Text = Language.Strings[9];
-        this.mHelp.Click += new System.EventHandler(this.mHelp_Click);
+        this.mSettings.Text = Language.Strings[10];
+        this.mSettings.Click += new System.EventHandler(this.mSettings_Click);
+        this.mExit.Text = Language.Strings[7];
+        this.mExit.Click += new System.EventHandler(this.mApp_Close);
+        this.mRefresh.Text = Language.Strings[9];
+        this.mRefresh.Click += new System.EventHandler(this.mRefresh_Click);
 
         this.AutoScaleDimensions = new System.Drawing.SizeF(96F, 96F);
         this.AutoScaleMode = System.Windows.Forms.AutoScaleMode.Dpi;
@@ -1083,7 +1070,7 @@ public class MainForm : Form
         this.ResumeLayout(false);
     }
 
-    void BackgroundScreenForeground(object rows)
+    void AddRows(object rows)
     {
         // Minimizing on start happens only on the first load of a form that was created with
         // alwaysstart.
@@ -1096,10 +1083,10 @@ public class MainForm : Form
 
         foreach (TaskItem client in (TaskItem[])rows)
         {
-            ClientDisplay simpleWindow = new ClientDisplay(client, client);
-            simpleWindow.SetDrawFunction(new ClientDisplay.RenderDisplay(OnClientDisplayTextChange));
+            ClientDisplay row = new ClientDisplay(client, client);
+            row.SetDrawFunction(new ClientDisplay.RenderDisplay(DrawClient));
             // Checked on the UI thread: a row whose load was followed by another is not added.
-            Invoke(new Action(delegate { if (processes.Contains(client)) gridObj.AddClient(simpleWindow); }));
+            Invoke(new Action(delegate { if (processes.Contains(client)) gridObj.AddClient(row); }));
         }
     }
 
