@@ -31,10 +31,9 @@ namespace MMTaskManager
         /// </summary>
         public int CompareTo(object obj)
         {
-            var self = this;
             var other = obj as TaskData;
-            if (self.ProcessId > other.ProcessId) return 1;
-            if (self.ProcessId < other.ProcessId) return -1;
+            if (ProcessId > other.ProcessId) return 1;
+            if (ProcessId < other.ProcessId) return -1;
             return 0;
         }
     }

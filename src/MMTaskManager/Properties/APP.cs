@@ -113,10 +113,10 @@ internal class Language
 			// position to the matching index in Strings.
 			streamReader.ReadLine();
 			streamReader.ReadLine();
-			int num = 0;
+			int index = 0;
 			// Lines beyond the built-in list are ignored. A short file leaves the rest of the
 			// defaults in place.
-			while (!streamReader.EndOfStream && Language.Strings.Count > num)
+			while (!streamReader.EndOfStream && Language.Strings.Count > index)
 			{
 				try
 				{
@@ -125,7 +125,7 @@ internal class Language
 					// is kept. A line with no semicolon throws and is swallowed. The index has
 					// already advanced by then, so that slot keeps its default and the lines after
 					// it stay aligned.
-					Language.Strings[num++] = line.Split(new char[]
+					Language.Strings[index++] = line.Split(new char[]
 					{
 						';'
 					})[1].Trim();
@@ -193,15 +193,15 @@ internal static class Program
 		// LoadOnBootDelay seconds from the registry, 15 by default or when the read fails.
 		if (args.Length >= 1)
 		{
-			int delay2 = 15;
+			int delay = 15;
 			try
 			{
-				delay2 = (int)Registry.GetValue("HKEY_CURRENT_USER\\Software\\MMTaskManager", "LoadOnBootDelay", 15);
+				delay = (int)Registry.GetValue("HKEY_CURRENT_USER\\Software\\MMTaskManager", "LoadOnBootDelay", 15);
 			}
 			catch
 			{
 			}
-			Thread.Sleep(delay2 * 1000);
+			Thread.Sleep(delay * 1000);
 		}
 		Application.Run(new MainForm(args.Length >= 1));
 	}
@@ -221,10 +221,10 @@ internal class TaskItem
 		{
 			MM.DestroyWindow(this.App.Handle);
 			// Access right 1 is PROCESS_TERMINATE, which is all that TerminateProcess needs.
-			IntPtr intPtr = MM.OpenProcess(1, false, this.Process.GetpID().ToInt32());
-			MM.TerminateProcess(intPtr, 0);
+			IntPtr hProcess = MM.OpenProcess(1, false, this.Process.GetpID().ToInt32());
+			MM.TerminateProcess(hProcess, 0);
 			MM.CloseHandle(this.App.Handle);
-			MM.CloseHandle(intPtr);
+			MM.CloseHandle(hProcess);
 		}
 	}
 }
@@ -256,38 +256,38 @@ internal class MemoryInfo
 		MM.SMEMORYSTATUS smemorystatus = default(MM.SMEMORYSTATUS);
 		if (this.GetMemoryStatus(ref smemorystatus))
 		{
-			int num = 0;
-			uint num2 = smemorystatus.dwAvailPhys;
+			int sizeUnit = 0;
+			uint size = smemorystatus.dwAvailPhys;
 			// Divides by 1024 until the value fits, counting the steps to choose a unit. For
 			// example, 134217728 bytes becomes 131072 after one step and 128 after two, so it
 			// shows as "128M". Integer division drops any fraction.
-			while (num2 > 1024U)
+			while (size > 1024U)
 			{
-				num2 /= 1024U;
-				num++;
+				size /= 1024U;
+				sizeUnit++;
 			}
 			text.Append(string.Concat(new string[]
 			{
 				Language.Strings[0],
 				":",
-				num2.ToString(),
-				(num == 2) ? "M" : ((num == 1) ? "k" : "G"),
+				size.ToString(),
+				(sizeUnit == 2) ? "M" : ((sizeUnit == 1) ? "k" : "G"),
 				string.Format(" ({0:0.00%})", (double)smemorystatus.dwAvailPhys / (double)smemorystatus.dwTotalPhys)
 			}));
-			num = 0;
-			num2 = smemorystatus.dwTotalPhys;
-			while (num2 > 1024U)
+			sizeUnit = 0;
+			size = smemorystatus.dwTotalPhys;
+			while (size > 1024U)
 			{
-				num2 /= 1024U;
-				num++;
+				size /= 1024U;
+				sizeUnit++;
 			}
 			text.Append(string.Concat(new string[]
 			{
 				" ",
 				Language.Strings[1],
 				":",
-				num2.ToString(),
-				(num == 2) ? "M" : ((num == 1) ? "k" : "G"),
+				size.ToString(),
+				(sizeUnit == 2) ? "M" : ((sizeUnit == 1) ? "k" : "G"),
 				" (100%)"
 			}));
 		}
@@ -329,8 +329,7 @@ namespace MMTaskManager.Properties
 		{
 			get
 			{
-				object @object = Resources.ResourceManager.GetObject("check", Resources.resourceCulture);
-				return (Bitmap)@object;
+				return (Bitmap)Resources.ResourceManager.GetObject("check", Resources.resourceCulture);
 			}
 		}
 
@@ -338,8 +337,7 @@ namespace MMTaskManager.Properties
 		{
 			get
 			{
-				object @object = Resources.ResourceManager.GetObject("close_bt", Resources.resourceCulture);
-				return (Bitmap)@object;
+				return (Bitmap)Resources.ResourceManager.GetObject("close_bt", Resources.resourceCulture);
 			}
 		}
 
@@ -347,8 +345,7 @@ namespace MMTaskManager.Properties
 		{
 			get
 			{
-				object @object = Resources.ResourceManager.GetObject("process_bg", Resources.resourceCulture);
-				return (Bitmap)@object;
+				return (Bitmap)Resources.ResourceManager.GetObject("process_bg", Resources.resourceCulture);
 			}
 		}
 
@@ -356,8 +353,7 @@ namespace MMTaskManager.Properties
 		{
 			get
 			{
-				object @object = Resources.ResourceManager.GetObject("process_pressed", Resources.resourceCulture);
-				return (Bitmap)@object;
+				return (Bitmap)Resources.ResourceManager.GetObject("process_pressed", Resources.resourceCulture);
 			}
 		}
 
@@ -365,8 +361,7 @@ namespace MMTaskManager.Properties
 		{
 			get
 			{
-				object @object = Resources.ResourceManager.GetObject("title", Resources.resourceCulture);
-				return (Bitmap)@object;
+				return (Bitmap)Resources.ResourceManager.GetObject("title", Resources.resourceCulture);
 			}
 		}
 
@@ -374,8 +369,7 @@ namespace MMTaskManager.Properties
 		{
 			get
 			{
-				object @object = Resources.ResourceManager.GetObject("uncheck", Resources.resourceCulture);
-				return (Bitmap)@object;
+				return (Bitmap)Resources.ResourceManager.GetObject("uncheck", Resources.resourceCulture);
 			}
 		}
 
@@ -391,8 +385,7 @@ namespace MMTaskManager.Properties
 				// The manager is created on first use and then reused.
 				if (object.ReferenceEquals(Resources.resourceMan, null))
 				{
-					ResourceManager resourceMan = new ResourceManager("MMTaskManager.Properties.Resources", typeof(Resources).Assembly);
-					Resources.resourceMan = resourceMan;
+					Resources.resourceMan = new ResourceManager("MMTaskManager.Properties.Resources", typeof(Resources).Assembly);
 				}
 				return Resources.resourceMan;
 			}
